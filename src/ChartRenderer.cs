@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
+using axu;
 
 namespace Charting
 {
@@ -1410,7 +1411,7 @@ namespace Charting
         /// <summary>
         /// Complete means B and b are both set (not long.MinValue) and a is greater than A.
         /// </summary>
-        private static bool IsComplete(Bar bar) => bar.B != long.MinValue && bar.b != long.MinValue && bar.a > bar.A;
+        internal static bool IsComplete(Bar bar) => bar.B != long.MinValue && bar.b != long.MinValue && bar.a > bar.A;
 
         private static Color GetZoneColor(IndicatorConfig config)
         {

@@ -168,4 +168,94 @@ namespace Charting
         public long[] SampleTicks;
         public TimeZoneInfo ExchangeZone;
     }
+
+    /// <summary>
+    /// A key level picked by LevelPlanner.BuildLevels. A is the price in raw units, gvd the level
+    /// kind, a the rank from 1, gve and gvf the label and short label, B the description and b the
+    /// merged kinds.
+    /// </summary>
+    internal sealed class Trade
+    {
+        public long A;
+        public int gvd;
+        public int a;
+        public string gve = "";
+        public string gvf = "";
+        public string B = "";
+        public string b = "";
+    }
+
+    /// <summary>
+    /// One bar for RateAnalyzer: A the UTC ticks, a the low, hbm the high, B the close and b the
+    /// weight (volume).
+    /// </summary>
+    internal struct Sample
+    {
+        public long A;
+        public double a;
+        public double hbm;
+        public double B;
+        public double b;
+    }
+
+    /// <summary>
+    /// An alert: A the start ticks, a the end ticks, B and b the range bounds in raw units (either
+    /// order), C the peak level (long.MinValue when unset), and the profile levels gur with their
+    /// volumes gus, gut values to a level.
+    /// </summary>
+    internal struct Bar
+    {
+        public long A;
+        public long a;
+        public long B;
+        public long b;
+        public long C;
+        public long[] gur;
+        public float[] gus;
+        public int gut;
+    }
+
+    /// <summary>
+    /// A candle in raw units: A the time, a the open, B the high, b the low and C the close.
+    /// </summary>
+    internal sealed class Marker
+    {
+        public long A;
+        public long a;
+        public long B;
+        public long b;
+        public long C;
+    }
+
+    /// <summary>
+    /// A price label on the axis: A the price, guo the priority (0 is the anchor label), a the
+    /// kind that picks the colours, B the badge number (0 for none), gup the text and guq pinned.
+    /// </summary>
+    internal struct Annotation
+    {
+        public long A;
+        public int guo;
+        public int a;
+        public int B;
+        public string gup;
+        public bool guq;
+    }
+
+    /// <summary>
+    /// The overlay price marker: A shown, gwq the price in raw units, gws the colour (empty uses
+    /// the accent).
+    /// </summary>
+    internal struct OverlayOptions
+    {
+        public bool A;
+        public long gwq;
+        public Color gws;
+    }
+
+    /// <summary>
+    /// Passed along by DrawChartPanel; the drawing reads none of it.
+    /// </summary>
+    internal sealed class DrawSettings
+    {
+    }
 }
