@@ -52,54 +52,18 @@ namespace Charting
         /// </summary>
         public static bool IsReversal(CandlePattern pattern) => pattern == CandlePattern.c;
 
-        public static string DescribeShape(CandlePattern pattern)
-        {
-            switch (pattern)
-            {
-                case CandlePattern.a:
-                    return "Wholly higher";
-                case CandlePattern.B:
-                    return "Overlapping higher";
-                case CandlePattern.b:
-                    return "Unchanged";
-                case CandlePattern.C:
-                    return "Inside";
-                case CandlePattern.c:
-                    return "Outside";
-                case CandlePattern.D:
-                    return "Overlapping lower";
-                case CandlePattern.d:
-                    return "Wholly lower";
-                default:
-                    return "";
-            }
-        }
+        /// <summary>
+        /// Full names and one-word lower-case forms, indexed by pattern; empty for A.
+        /// </summary>
+        private static readonly string[] Shapes = { "", "Wholly higher", "Overlapping higher", "Unchanged", "Inside", "Outside", "Overlapping lower", "Wholly lower" };
+        private static readonly string[] ShapeDetails = { "", "above", "up", "same", "inside", "outside", "down", "below" };
+
+        public static string DescribeShape(CandlePattern pattern) => Shapes[(int)pattern];
 
         /// <summary>
-        /// The shortest, one-word lower-case form.
+        /// The shortest form, tried last before no caption.
         /// </summary>
-        public static string DescribeShapeDetail(CandlePattern pattern)
-        {
-            switch (pattern)
-            {
-                case CandlePattern.a:
-                    return "above";
-                case CandlePattern.B:
-                    return "up";
-                case CandlePattern.b:
-                    return "same";
-                case CandlePattern.C:
-                    return "inside";
-                case CandlePattern.c:
-                    return "outside";
-                case CandlePattern.D:
-                    return "down";
-                case CandlePattern.d:
-                    return "below";
-                default:
-                    return "";
-            }
-        }
+        public static string DescribeShapeDetail(CandlePattern pattern) => ShapeDetails[(int)pattern];
 
         /// <summary>
         /// Each complete alert paired with the next complete one after it and classified; the
