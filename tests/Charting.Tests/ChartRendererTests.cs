@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Xunit;
 
 namespace Charting.Tests
@@ -91,6 +92,12 @@ namespace Charting.Tests
             {
                 ThemeContext.SetCurrent(null);
             }
+        }
+
+        [Fact]
+        public void PriceDigitsShowMultiplesOfTheTickExactly()
+        {
+            Assert.Equal(new[] { 2, 1, 0, 2, 5, 0, 0 }, new[] { 0.25, 0.5, 1d, 0.01, 0.03125, 0d, double.NaN }.Select(ChartRenderer.RoundingDigits));
         }
 
         [Fact]
