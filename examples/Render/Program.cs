@@ -64,7 +64,6 @@ namespace Render
                 ScaleFactor = tick,
                 SampleTicks = starts,
                 EndTicks = current,
-                HistoryLength = 1,
                 StartTicks = last,
                 LastRunTicks = Raw(rows[rows.Count - 1].Close),
                 FirstBarTicks = Raw(today.Max(r => r.High)),
@@ -73,9 +72,10 @@ namespace Render
                 {
                     FirstTicks = r.Time, FirstValue = Raw(r.High), LastTicks = Raw(r.Low), LastValue = Raw(r.Open), SampleCount = Raw(r.Close),
                     Weight = (float)r.Volume, Scale = Raw(r.Close) * r.Volume
-                }).ToArray(),
-                Markers = rows.Where(r => r.Time < current).Select(r => new Marker { A = r.Time, a = Raw(r.Open), B = Raw(r.High), b = Raw(r.Low), C = Raw(r.Close) }).ToArray()
+                }).ToArray()
             };
+            List<Marker> earlier = rows.Where(r => r.Time < current).Select(r => new Marker { A = r.Time, a = Raw(r.Open), B = Raw(r.High), b = Raw(r.Low), C = Raw(r.Close) }).ToList();
+            config.Markers = ChartData.Resample(earlier, 0, earlier.Count, config.HistoryLength * Minute).ToArray();
             config.PeakTicks = Profile(today, out config.Timestamps, out config.Values);
             List<Bar> alerts = new List<Bar>();
             for (int k = starts.Length - 2; k >= 0; k--)
