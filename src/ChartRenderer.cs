@@ -252,6 +252,8 @@ namespace Charting
                 {
                 }
 
+                oldClip.Dispose();
+
                 g.SmoothingMode = oldSmoothing;
                 g.TextRenderingHint = oldTextHint;
                 g.PixelOffsetMode = oldPixelOffset;
@@ -477,7 +479,7 @@ namespace Charting
                 if (!string.IsNullOrEmpty(row.leadingText))
                 {
                     DrawTextRight(g, row.leadingText, NormalFont, row.valueColor, valueRight, y);
-                    valueRight -= g.MeasureString(row.leadingText, NormalFont).Width - 3f;
+                    valueRight -= g.MeasureString(row.leadingText, NormalFont).Width + 3f;
                 }
 
                 string value = row.valueText ?? Labels.G();
@@ -1199,8 +1201,8 @@ namespace Charting
             List<Annotation> annotations = new List<Annotation>();
             // Only Alerts[0] is used here, and only if it is complete. A later complete alert does
             // not take its place.
-            Bar firstAlert = config.Alerts.Length == 0 ? default(Bar) : config.Alerts[0];
-            bool hasAlert = config.Alerts.Length != 0 && IsComplete(firstAlert);
+            Bar firstAlert = (config.Alerts?.Length ?? 0) == 0 ? default(Bar) : config.Alerts[0];
+            bool hasAlert = (config.Alerts?.Length ?? 0) != 0 && IsComplete(firstAlert);
             if (hasAlert && hasSeries)
             {
                 long high = Math.Max(firstAlert.B, firstAlert.b);
@@ -1753,6 +1755,7 @@ namespace Charting
             finally
             {
                 g.Clip = oldClip;
+                oldClip.Dispose();
             }
 
             float boldHeight = BoldFont.GetHeight(g);
@@ -2011,6 +2014,7 @@ namespace Charting
             finally
             {
                 g.Clip = oldClip;
+                oldClip.Dispose();
             }
 
             return mapTime;

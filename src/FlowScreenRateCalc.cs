@@ -252,7 +252,7 @@ namespace Charting {
             // This is a median, and it needs at least MinimumSamples values inside the lookback,
             // or it is NaN.
             result.RecentMean = AverageRatioSince(samples, ranges, sinceTicks);
-            result.CurrentBucket = usedCount;
+            result.CurrentBucket = GetLocalBucket(endTicks, minutes, timeZone);
             result.TypicalVariation = ComputeMeanOverWindow(samples, valueMedians, periods, minutes, timeZone);
             result.SpreadTypical = ComputeMeanOverWindow(samples, weightMedians, periods, minutes, timeZone);
             result.Dispersion = ComputeMeanOverWindow(samples, ratioMedians, periods, minutes, timeZone);

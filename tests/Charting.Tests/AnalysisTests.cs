@@ -33,6 +33,8 @@ namespace Charting.Tests
             Assert.Equal(1d, result.SignalToNoise, 9);
             Assert.Equal(Labels.fp(), result.Label);
             Assert.Equal(4d, result.RecentMean, 9);
+            // The end, 10:19, falls in the 619th one-minute bucket of the day.
+            Assert.Equal(619, result.CurrentBucket);
 
             Assert.Equal(Labels.iW(), RateAnalyzer.Analyze(samples, false, default, 1, 14, 0d, null, last, 20).Message);
             AnalysisResult few = RateAnalyzer.Analyze(samples.Take(5).ToList(), false, default, 1, 14, 1d, null, last, 20);

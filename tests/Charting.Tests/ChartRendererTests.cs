@@ -87,6 +87,10 @@ namespace Charting.Tests
 
                 using (Bitmap narrow = new Bitmap(900, 500))
                     Assert.NotNull(Draw(narrow, item, config));
+
+                config.Alerts = null;
+                using (Bitmap noAlerts = new Bitmap(1400, 700))
+                    Assert.NotNull(Draw(noAlerts, item, config));
             }
             finally
             {
