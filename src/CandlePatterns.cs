@@ -35,10 +35,10 @@ namespace Charting
         public static CandlePattern ClassifyPair(Bar current, Bar previous)
         {
             if (!ChartRenderer.IsComplete(current) || !ChartRenderer.IsComplete(previous)) return CandlePattern.A;
-            long high = Math.Max(current.B, current.b);
-            long low = Math.Min(current.B, current.b);
-            long previousHigh = Math.Max(previous.B, previous.b);
-            long previousLow = Math.Min(previous.B, previous.b);
+            long high = Math.Max(current.FirstBound, current.SecondBound);
+            long low = Math.Min(current.FirstBound, current.SecondBound);
+            long previousHigh = Math.Max(previous.FirstBound, previous.SecondBound);
+            long previousLow = Math.Min(previous.FirstBound, previous.SecondBound);
             if (high == previousHigh && low == previousLow) return CandlePattern.b;
             if (low > previousHigh) return CandlePattern.a;
             if (high < previousLow) return CandlePattern.d;
@@ -81,9 +81,9 @@ namespace Charting
 
         /// <summary>
         /// Over the newest count complete alerts: Item1 how many were taken; over each pair of
-        /// consecutive ones, newer against older, Item2 how many moved higher, Item3 how many
-        /// moved lower and Item4 the rest; Item5 the mean change of C from older to newer in raw
-        /// units, over the pairs where both C are set, 0 where none is.
+        /// consecutive ones, newer against older, Item2 how many moved higher, Item3 how many moved
+        /// lower and Item4 the rest; Item5 the mean change of PeakLevel from older to newer in raw
+        /// units, over the pairs where both PeakLevel are set, 0 where none is.
         /// </summary>
         public static (int, int, int, int, double) Summarize(Bar[] alerts, int count)
         {
@@ -96,9 +96,9 @@ namespace Charting
                 if (pattern == CandlePattern.a || pattern == CandlePattern.B) higher++;
                 else if (pattern == CandlePattern.D || pattern == CandlePattern.d) lower++;
                 else other++;
-                if (taken[i].C != long.MinValue && taken[i + 1].C != long.MinValue)
+                if (taken[i].PeakLevel != long.MinValue && taken[i + 1].PeakLevel != long.MinValue)
                 {
-                    changeSum += taken[i].C - taken[i + 1].C;
+                    changeSum += taken[i].PeakLevel - taken[i + 1].PeakLevel;
                     changes++;
                 }
             }

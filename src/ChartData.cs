@@ -24,8 +24,8 @@ namespace Charting
         }
 
         /// <summary>
-        /// The lowest b and highest B of the markers that the session columns read, those at or
-        /// after FindStart. False when there are none.
+        /// The lowest Low and highest High of the markers that the session columns read, those at
+        /// or after FindStart. False when there are none.
         /// </summary>
         public static bool TryGetRange(Marker[] markers, long sessionStart, out long low, out long high, int barMinutes, long[] sampleTicks)
         {
@@ -35,9 +35,9 @@ namespace Charting
             long start = FindStart(markers, sessionStart, sampleTicks, barMinutes);
             foreach (Marker marker in markers)
             {
-                if (marker.A < start) continue;
-                low = Math.Min(low, marker.b);
-                high = Math.Max(high, marker.B);
+                if (marker.Ticks < start) continue;
+                low = Math.Min(low, marker.Low);
+                high = Math.Max(high, marker.High);
             }
 
             return high >= low;
@@ -104,7 +104,7 @@ namespace Charting
             for (int i = 0; i < bars.Count; i++)
             {
                 int reached = passed;
-                while (boundaries != null && reached < boundaries.Length && boundaries[reached] <= bars[i].A) reached++;
+                while (boundaries != null && reached < boundaries.Length && boundaries[reached] <= bars[i].Ticks) reached++;
                 if (i > 0 && reached > passed)
                 {
                     ranges.Add((first, i));
@@ -119,8 +119,8 @@ namespace Charting
         }
 
         /// <summary>
-        /// Element i is the running average of the typical price (B + b + C) / 3 from bars[first] to
-        /// bars[first + i]. Markers carry no volume, so every bar weighs the same.
+        /// Element i is the running average of the typical price (High + Low + Close) / 3 from
+        /// bars[first] to bars[first + i]. Markers carry no volume, so every bar weighs the same.
         /// </summary>
         public static double[] ComputeVwap(List<Marker> bars, int first, int end)
         {
@@ -129,7 +129,7 @@ namespace Charting
             for (int i = 0; i < averages.Length; i++)
             {
                 Marker bar = bars[first + i];
-                sum += (bar.B + bar.b + bar.C) / 3d;
+                sum += (bar.High + bar.Low + bar.Close) / 3d;
                 averages[i] = sum / (i + 1);
             }
 
@@ -149,8 +149,8 @@ namespace Charting
 
         /// <summary>
         /// Merges bars[first..end) into buckets of bucketTicks counted from tick 0, floored as
-        /// RateAnalyzer.FloorToBucket floors: A the bucket's start, a the first open, B the highest
-        /// high, b the lowest low and C the last close. Empty buckets are left out.
+        /// RateAnalyzer.FloorToBucket floors: Ticks the bucket's start, the first open, the highest
+        /// high, the lowest low and the last close. Empty buckets are left out.
         /// </summary>
         public static List<Marker> Resample(List<Marker> bars, int first, int end, long bucketTicks)
         {
@@ -160,17 +160,17 @@ namespace Charting
             for (int i = first; i < end; i++)
             {
                 Marker bar = bars[i];
-                long start = bar.A - (bar.A % size + size) % size;
-                if (current == null || current.A != start)
+                long start = bar.Ticks - (bar.Ticks % size + size) % size;
+                if (current == null || current.Ticks != start)
                 {
-                    current = new Marker { A = start, a = bar.a, B = bar.B, b = bar.b, C = bar.C };
+                    current = new Marker { Ticks = start, Open = bar.Open, High = bar.High, Low = bar.Low, Close = bar.Close };
                     buckets.Add(current);
                     continue;
                 }
 
-                current.B = Math.Max(current.B, bar.B);
-                current.b = Math.Min(current.b, bar.b);
-                current.C = bar.C;
+                current.High = Math.Max(current.High, bar.High);
+                current.Low = Math.Min(current.Low, bar.Low);
+                current.Close = bar.Close;
             }
 
             return buckets;
@@ -188,11 +188,12 @@ namespace Charting
         }
 
         /// <summary>
-        /// Picks the price labels the axis shows. Only labels with minValue &lt;= A &lt;= maxValue
-        /// take part, and pinned ones (guq) are always kept. Of the others, at most above with A
-        /// above the anchor and at most below at or under it, and no more than capacity in all, by
-        /// lowest guo first, then nearest to the anchor. An anchor of long.MinValue or outside the
-        /// range counts as the range's middle. The result runs from the highest A down.
+        /// Picks the price labels the axis shows. Only labels with minValue &lt;= Price &lt;=
+        /// maxValue take part, and Pinned ones are always kept. Of the others, at most above with
+        /// Price above the anchor and at most below at or under it, and no more than capacity in
+        /// all, by lowest Priority first, then nearest to the anchor. An anchor of long.MinValue or
+        /// outside the range counts as the range's middle. The result runs from the highest Price
+        /// down.
         /// </summary>
         public static List<Annotation> PartitionMarkersCore(List<Annotation> labels, long minValue, long maxValue, long anchorValue, int capacity, int above, int below,
             out int hiddenAbove, out int hiddenBelow, out string hiddenAboveText, out string hiddenBelowText)
@@ -206,8 +207,8 @@ namespace Charting
             if (labels != null)
                 foreach (Annotation label in labels)
                 {
-                    if (label.A < minValue || label.A > maxValue) continue;
-                    if (label.guq) kept.Add(label);
+                    if (label.Price < minValue || label.Price > maxValue) continue;
+                    if (label.Pinned) kept.Add(label);
                     else others.Add(label);
                 }
 
@@ -216,9 +217,9 @@ namespace Charting
             for (int i = 0; i < others.Count; i++) order.Add(i);
             order.Sort(delegate(int left, int right)
             {
-                int byPriority = others[left].guo.CompareTo(others[right].guo);
+                int byPriority = others[left].Priority.CompareTo(others[right].Priority);
                 if (byPriority != 0) return byPriority;
-                int byDistance = Math.Abs(others[left].A - anchor).CompareTo(Math.Abs(others[right].A - anchor));
+                int byDistance = Math.Abs(others[left].Price - anchor).CompareTo(Math.Abs(others[right].Price - anchor));
                 return byDistance != 0 ? byDistance : left.CompareTo(right);
             });
             int takenAbove = 0;
@@ -226,7 +227,7 @@ namespace Charting
             foreach (int index in order)
             {
                 Annotation label = others[index];
-                bool isAbove = label.A > anchor;
+                bool isAbove = label.Price > anchor;
                 if (kept.Count < capacity && (isAbove ? takenAbove < above : takenBelow < below))
                 {
                     kept.Add(label);
@@ -237,7 +238,7 @@ namespace Charting
                 else hiddenBelow++;
             }
 
-            kept.Sort((left, right) => right.A.CompareTo(left.A));
+            kept.Sort((left, right) => right.Price.CompareTo(left.Price));
             hiddenAboveText = hiddenAbove > 0 ? "+" + hiddenAbove.ToString(Invariant) + " above" : "";
             hiddenBelowText = hiddenBelow > 0 ? "+" + hiddenBelow.ToString(Invariant) + " below" : "";
             return kept;

@@ -580,7 +580,7 @@ namespace Charting
             {
                 foreach (Bar alert in config.Alerts)
                     if (IsComplete(alert))
-                        return LevelPlanner.IsSameKey(alert.A, config.ReferenceTicks);
+                        return LevelPlanner.IsSameKey(alert.StartTicks, config.ReferenceTicks);
             }
 
             return false;
@@ -618,9 +618,10 @@ namespace Charting
             // Price rows need a complete alert and a positive ScaleFactor; otherwise only the head
             // row is returned.
             if (!found || !(config.ScaleFactor > 0d)) return rows;
-            // High and low are the larger and smaller of B and b, so their order does not matter.
-            long high = Math.Max(latest.B, latest.b);
-            long low = Math.Min(latest.B, latest.b);
+            // High and low are the larger and smaller of the two bounds, so their order does not
+            // matter.
+            long high = Math.Max(latest.FirstBound, latest.SecondBound);
+            long low = Math.Min(latest.FirstBound, latest.SecondBound);
             string position = null;
             // Places LastRunTicks against that range: the distance above the high, the distance
             // below the low, or inside. long.MinValue means there is no last value.
@@ -634,8 +635,8 @@ namespace Charting
                         : Labels.Ih();
             }
 
-            // The detailed form has one row per price. The short form packs the range and C into
-            // one row.
+            // The detailed form has one row per price. The short form packs the range and PeakLevel
+            // into one row.
             if (detailed)
             {
                 if (position != null)
@@ -645,8 +646,8 @@ namespace Charting
                 }
 
                 rows.Add(TextRow.Create(Labels.IK(), FormatPrice(config.ScaleFactor, high), ThemeContext.ApplyCurrentContrast(config.NeutralColor)));
-                if (latest.C != long.MinValue)
-                    rows.Add(TextRow.Create(Labels.Ik(), FormatPrice(config.ScaleFactor, latest.C), ThemeContext.ApplyCurrentContrast(config.DownColor)));
+                if (latest.PeakLevel != long.MinValue)
+                    rows.Add(TextRow.Create(Labels.Ik(), FormatPrice(config.ScaleFactor, latest.PeakLevel), ThemeContext.ApplyCurrentContrast(config.DownColor)));
                 rows.Add(TextRow.Create(Labels.IL(), FormatPrice(config.ScaleFactor, low), ThemeContext.ApplyCurrentContrast(config.NeutralColor)));
             }
             else
@@ -656,9 +657,9 @@ namespace Charting
                         secondary));
                 TextRow range = TextRow.Create(Labels.Il(),
                     FormatPrice(config.ScaleFactor, low) + Labels.cc() + FormatPrice(config.ScaleFactor, high), ThemeContext.ApplyCurrentContrast(config.NeutralColor));
-                if (latest.C != long.MinValue)
+                if (latest.PeakLevel != long.MinValue)
                 {
-                    range.leadingText = Labels.IM() + FormatPrice(config.ScaleFactor, latest.C);
+                    range.leadingText = Labels.IM() + FormatPrice(config.ScaleFactor, latest.PeakLevel);
                     range.valueColor = ThemeContext.ApplyCurrentContrast(config.DownColor);
                 }
 
@@ -737,7 +738,7 @@ namespace Charting
                 {
                     // The distance is the trade price minus LastRunTicks in raw units. It is shown
                     // unsigned with a direction label.
-                    long delta = trade.A - config.LastRunTicks;
+                    long delta = trade.Price - config.LastRunTicks;
                     distance = delta > 0L
                         ? delta.ToString(Invariant) + Labels.Ir()
                         : delta < 0L
@@ -745,20 +746,20 @@ namespace Charting
                             : Labels.Iq();
                 }
 
-                Color badgeColor = trade.gvd == 3
+                Color badgeColor = trade.Kind == 3
                     ? ThemeContext.ApplyCurrentContrast(config.DownColor)
-                    : trade.gvd == 1 || trade.gvd == 2
+                    : trade.Kind == 1 || trade.Kind == 2
                         ? ThemeContext.ApplyCurrentContrast(config.NeutralColor)
-                        : trade.gvd == 4
+                        : trade.Kind == 4
                             ? ThemeContext.ApplyCurrentContrast(config.UpColor)
                             : ThemeContext.GetCurrent().TextPrimary;
                 rows.Add(new TextRow
                 {
-                    badgeNumber = trade.a,
-                    labelText = FormatPrice(config.ScaleFactor, trade.A) + Labels.Fr() + trade.gve +
-                                (string.IsNullOrEmpty(trade.b)
+                    badgeNumber = trade.Rank,
+                    labelText = FormatPrice(config.ScaleFactor, trade.Price) + Labels.Fr() + trade.Label +
+                                (string.IsNullOrEmpty(trade.MergedLabels)
                                     ? Labels.G()
-                                    : Labels.aB() + trade.b),
+                                    : Labels.aB() + trade.MergedLabels),
                     valueText = distance,
                     textColor = ThemeContext.GetCurrent().TextSecondary,
                     badgeColor = badgeColor
@@ -767,7 +768,7 @@ namespace Charting
                 {
                     // Notes wrap to at most two lines within the panel width, less the 6 px margin
                     // and 16 px indent.
-                    foreach (string line in WrapWords(g, trade.B, SmallFont, bounds.Width - 6f - 16f, 2))
+                    foreach (string line in WrapWords(g, trade.Description, SmallFont, bounds.Width - 6f - 16f, 2))
                         rows.Add(new TextRow
                         {
                             valueText = line, textColor = ThemeContext.GetCurrent().TextMuted, isFullLine = true, indent = 16f
@@ -919,25 +920,25 @@ namespace Charting
             if (firstIndex >= 0)
             {
                 Bar first = config.Alerts[firstIndex];
-                planner.PrevHighPrice = Math.Max(first.B, first.b);
-                planner.PrevLowPrice = Math.Min(first.B, first.b);
-                planner.SessionHighPrice = first.C;
-                planner.OpenPrice = first.A;
+                planner.PrevHighPrice = Math.Max(first.FirstBound, first.SecondBound);
+                planner.PrevLowPrice = Math.Min(first.FirstBound, first.SecondBound);
+                planner.SessionHighPrice = first.PeakLevel;
+                planner.OpenPrice = first.StartTicks;
                 planner.ClosePrice = config.ReferenceTicks;
-                // gur and gus are walked together up to the shorter length. Only entries whose gus
-                // is positive count toward the range.
-                if (first.gur != null && first.gus != null && first.gur.Length != 0)
+                // ProfileLevels and ProfileVolumes are walked together up to the shorter length.
+                // Only entries whose volume is positive count toward the range.
+                if (first.ProfileLevels != null && first.ProfileVolumes != null && first.ProfileLevels.Length != 0)
                 {
                     long lowest = long.MaxValue;
                     long highest = long.MinValue;
-                    int levelStep = Math.Max(1, first.gut);
-                    for (int i = 0; i < first.gur.Length && i < first.gus.Length; i++)
-                        if (first.gus[i] > 0f)
+                    int levelStep = Math.Max(1, first.LevelStep);
+                    for (int i = 0; i < first.ProfileLevels.Length && i < first.ProfileVolumes.Length; i++)
+                        if (first.ProfileVolumes[i] > 0f)
                         {
-                            lowest = Math.Min(lowest, first.gur[i]);
-                            // Each gur entry covers gut values, so its top is gur + step - 1.
-                            // Entry 100 with gut 5 reaches 104. A gut below 1 counts as 1.
-                            highest = Math.Max(highest, first.gur[i] + levelStep - 1L);
+                            lowest = Math.Min(lowest, first.ProfileLevels[i]);
+                            // Each level covers LevelStep values, so its top is level + step - 1.
+                            // Level 100 with step 5 reaches 104. A step below 1 counts as 1.
+                            highest = Math.Max(highest, first.ProfileLevels[i] + levelStep - 1L);
                         }
 
                     // Month prices are set only if at least one entry counted. Otherwise lowest is
@@ -953,9 +954,9 @@ namespace Charting
             if (secondIndex >= 0)
             {
                 Bar second = config.Alerts[secondIndex];
-                planner.RangeHighPrice = Math.Max(second.B, second.b);
-                planner.RangeMidPrice = Math.Min(second.B, second.b);
-                planner.RangeLowPrice = second.C;
+                planner.RangeHighPrice = Math.Max(second.FirstBound, second.SecondBound);
+                planner.RangeMidPrice = Math.Min(second.FirstBound, second.SecondBound);
+                planner.RangeLowPrice = second.PeakLevel;
             }
 
             if (series.Length != 0)
@@ -1090,7 +1091,7 @@ namespace Charting
             foreach (SeriesSnapshot snapshot in series)
             {
                 // The series range takes the lowest LastTicks and the highest FirstValue. These
-                // are the same fields the timeline puts into each candle's b and B.
+                // are the same fields the timeline puts into each candle's Low and High.
                 if (snapshot.LastTicks < seriesLow) seriesLow = snapshot.LastTicks;
                 if (snapshot.FirstValue > seriesHigh) seriesHigh = snapshot.FirstValue;
             }
@@ -1205,8 +1206,8 @@ namespace Charting
             bool hasAlert = (config.Alerts?.Length ?? 0) != 0 && IsComplete(firstAlert);
             if (hasAlert && hasSeries)
             {
-                long high = Math.Max(firstAlert.B, firstAlert.b);
-                long low = Math.Min(firstAlert.B, firstAlert.b);
+                long high = Math.Max(firstAlert.FirstBound, firstAlert.SecondBound);
+                long low = Math.Min(firstAlert.FirstBound, firstAlert.SecondBound);
                 using (Pen levelPen = new Pen(WithAlpha(ThemeContext.ApplyCurrentContrast(config.NeutralColor), 200), 1f)
                        {
                            DashStyle = DashStyle.Dash
@@ -1225,9 +1226,9 @@ namespace Charting
                         }
                     }
 
-                    if (firstAlert.C != long.MinValue && firstAlert.C >= minValue && firstAlert.C <= maxValue)
+                    if (firstAlert.PeakLevel != long.MinValue && firstAlert.PeakLevel >= minValue && firstAlert.PeakLevel <= maxValue)
                     {
-                        float midY = (float)Math.Floor(ValueToY(firstAlert.C) + .5f);
+                        float midY = (float)Math.Floor(ValueToY(firstAlert.PeakLevel) + .5f);
                         g.DrawLine(midPen, rightRect.X, midY, plotRect.Right, midY);
                     }
                 }
@@ -1237,56 +1238,56 @@ namespace Charting
             {
                 annotations.Add(new Annotation
                 {
-                    A = Math.Max(firstAlert.B, firstAlert.b),
-                    guo = 2,
-                    a = 8,
-                    gup = Labels.IX() + FormatPrice(config.ScaleFactor, Math.Max(firstAlert.B, firstAlert.b))
+                    Price = Math.Max(firstAlert.FirstBound, firstAlert.SecondBound),
+                    Priority = 2,
+                    Kind = 8,
+                    Text = Labels.IX() + FormatPrice(config.ScaleFactor, Math.Max(firstAlert.FirstBound, firstAlert.SecondBound))
                 });
                 annotations.Add(new Annotation
                 {
-                    A = Math.Min(firstAlert.B, firstAlert.b),
-                    guo = 2,
-                    a = 8,
-                    gup = Labels.Ix() + FormatPrice(config.ScaleFactor, Math.Min(firstAlert.B, firstAlert.b))
+                    Price = Math.Min(firstAlert.FirstBound, firstAlert.SecondBound),
+                    Priority = 2,
+                    Kind = 8,
+                    Text = Labels.Ix() + FormatPrice(config.ScaleFactor, Math.Min(firstAlert.FirstBound, firstAlert.SecondBound))
                 });
-                if (firstAlert.C != long.MinValue)
+                if (firstAlert.PeakLevel != long.MinValue)
                     annotations.Add(new Annotation
                     {
-                        A = firstAlert.C,
-                        guo = 3,
-                        a = 11,
-                        gup = Labels.IY() + FormatPrice(config.ScaleFactor, firstAlert.C)
+                        Price = firstAlert.PeakLevel,
+                        Priority = 3,
+                        Kind = 11,
+                        Text = Labels.IY() + FormatPrice(config.ScaleFactor, firstAlert.PeakLevel)
                     });
             }
 
             if (!compactAxis && !double.IsNaN(lastAverage) && config.ScaleFactor > 0d && ChartOptions.Default.ShowPriceLabels)
                 annotations.Add(new Annotation
                 {
-                    A = (long)Math.Round(lastAverage),
-                    guo = 2, a = 10,
-                    gup = Labels.Iy() + FormatPrice(config.ScaleFactor, (long)Math.Round(lastAverage))
+                    Price = (long)Math.Round(lastAverage),
+                    Priority = 2, Kind = 10,
+                    Text = Labels.Iy() + FormatPrice(config.ScaleFactor, (long)Math.Round(lastAverage))
                 });
-            // Trades with gvd 1 to 4 add no label of their own. Instead their number goes as a
+            // Trades of Kind 1 to 4 add no label of their own. Instead their number goes as a
             // badge onto the label already added with the matching kind and price.
             if (trades != null)
                 foreach (Trade trade in trades)
                 {
-                    bool isLevel = trade.gvd == 1 || trade.gvd == 2 || trade.gvd == 3 || trade.gvd == 4;
+                    bool isLevel = trade.Kind == 1 || trade.Kind == 2 || trade.Kind == 3 || trade.Kind == 4;
                     if (isLevel)
                     {
-                        // gvd 3 pairs with kind 11 (DownColor), 4 with kind 10 (UpColor), and 1 or
+                        // Kind 3 pairs with kind 11 (DownColor), 4 with kind 10 (UpColor), and 1 or
                         // 2 with kind 8 (NeutralColor). These are the same colours BuildTradeRows
                         // gives the badges and the same cases DrawAxisLabels colours. Keep all
                         // three in step.
-                        int kind = trade.gvd == 3 ? 11 : trade.gvd == 4 ? 10 : 8;
+                        int kind = trade.Kind == 3 ? 11 : trade.Kind == 4 ? 10 : 8;
                         for (int i = 0; i < annotations.Count; i++)
-                            if (annotations[i].a == kind && annotations[i].A == trade.A)
+                            if (annotations[i].Kind == kind && annotations[i].Price == trade.Price)
                             {
                                 Annotation existing = annotations[i];
                                 // The element is read, changed and written back, so the change
                                 // holds if Annotation is a value type. Only the first matching
                                 // label gets the badge.
-                                existing.B = trade.a;
+                                existing.Badge = trade.Rank;
                                 annotations[i] = existing;
                                 break;
                             }
@@ -1295,11 +1296,11 @@ namespace Charting
                     {
                         // Other trades get a dotted line across the timeline part only, and only
                         // when series exist and the price is in range.
-                        if (hasSeries && trade.A >= minValue && trade.A <= maxValue)
+                        if (hasSeries && trade.Price >= minValue && trade.Price <= maxValue)
                         {
                             using (Pen dotPen = new Pen(WithAlpha(ThemeContext.GetCurrent().TextSecondary, 125), 1f) { DashStyle = DashStyle.Dot })
                             {
-                                float tradeY = (float)Math.Floor(ValueToY(trade.A) + .5f);
+                                float tradeY = (float)Math.Floor(ValueToY(trade.Price) + .5f);
                                 g.DrawLine(dotPen, rightRect.X, tradeY, plotRect.Right, tradeY);
                             }
                         }
@@ -1307,11 +1308,11 @@ namespace Charting
                         if (!compactAxis)
                             annotations.Add(new Annotation
                             {
-                                A = trade.A,
-                                guo = 3,
-                                a = 12,
-                                B = trade.a,
-                                gup = trade.gvf + Labels.cb() + FormatPrice(config.ScaleFactor, trade.A)
+                                Price = trade.Price,
+                                Priority = 3,
+                                Kind = 12,
+                                Badge = trade.Rank,
+                                Text = trade.ShortLabel + Labels.cb() + FormatPrice(config.ScaleFactor, trade.Price)
                             });
                     }
                 }
@@ -1324,15 +1325,15 @@ namespace Charting
                     g.DrawLine(lastPen, plotRect.X, lastY, axisRect.X, lastY);
                 }
 
-                // guo 0 lets DrawAxisLabels pick this label as the anchor that the other labels
-                // are laid out around.
-                annotations.Add(new Annotation { A = lastRun, guo = 0, a = 0, guq = true, gup = FormatPrice(config.ScaleFactor, lastRun) });
+                // Priority 0 lets DrawAxisLabels pick this label as the anchor that the other
+                // labels are laid out around.
+                annotations.Add(new Annotation { Price = lastRun, Priority = 0, Kind = 0, Pinned = true, Text = FormatPrice(config.ScaleFactor, lastRun) });
             }
 
             DrawAxisLabels(g, axisRect, plotRect, gridLines, annotations, minValue, maxValue, ValueToY, config.ScaleFactor, lastRun, upColor, downColor, config);
-            // The overlay marker is drawn only when it is enabled and both gwq and ScaleFactor are
-            // positive.
-            if (overlay.A && overlay.gwq > 0L && config.ScaleFactor > 0d)
+            // The overlay marker is drawn only when it is enabled and both its Price and
+            // ScaleFactor are positive.
+            if (overlay.Visible && overlay.Price > 0L && config.ScaleFactor > 0d)
                 DrawOverlayMarker(g, plotRect, axisRect, overlay, minValue, maxValue,
                     ValueToY, config.ScaleFactor);
             if (timeAxisHeight > 0f && hasSeries)
@@ -1411,9 +1412,10 @@ namespace Charting
         }
 
         /// <summary>
-        /// Complete means B and b are both set (not long.MinValue) and a is greater than A.
+        /// Complete means both bounds are set (not long.MinValue) and EndTicks is greater than
+        /// StartTicks.
         /// </summary>
-        internal static bool IsComplete(Bar bar) => bar.B != long.MinValue && bar.b != long.MinValue && bar.a > bar.A;
+        internal static bool IsComplete(Bar bar) => bar.FirstBound != long.MinValue && bar.SecondBound != long.MinValue && bar.EndTicks > bar.StartTicks;
 
         private static Color GetZoneColor(IndicatorConfig config)
         {
@@ -1429,8 +1431,8 @@ namespace Charting
         private static Color GetMutedBarColor() => WithAlpha(ThemeContext.GetCurrent().TextSubtle, 84);
 
         /// <summary>
-        /// Axis width comes from the widest price it may show: LastRunTicks and the larger of B and
-        /// b for each complete alert. It is formatted, then measured with each label prefix in the
+        /// Axis width comes from the widest price it may show: LastRunTicks and the larger bound of
+        /// each complete alert. It is formatted, then measured with each label prefix in the
         /// small font plus 12 + 2 px for a badge.
         /// </summary>
         private static float MeasureAxisWidth(Graphics g, IndicatorConfig config)
@@ -1440,7 +1442,7 @@ namespace Charting
             long widest = config.LastRunTicks != long.MinValue ? Math.Abs(config.LastRunTicks) : 0L;
             if (config.Alerts != null)
                 foreach (Bar alert in config.Alerts)
-                    if (IsComplete(alert)) widest = Math.Max(widest, Math.Max(Math.Abs(alert.B), Math.Abs(alert.b)));
+                    if (IsComplete(alert)) widest = Math.Max(widest, Math.Max(Math.Abs(alert.FirstBound), Math.Abs(alert.SecondBound)));
             string sample = FormatPrice(config.ScaleFactor, widest);
             float width = g.MeasureString(sample, BoldFont).Width;
             foreach (string prefix in new[]
@@ -1498,10 +1500,10 @@ namespace Charting
                 List<Marker> bars = new List<Marker>();
                 foreach (Marker bar in config.Markers)
                 {
-                    if (bar.A < startTicks) continue;
+                    if (bar.Ticks < startTicks) continue;
                     // With a timeline present, the current session's bars are left out here
                     // because the timeline draws them.
-                    if (excludeCurrent && bar.A >= sessionStart) continue;
+                    if (excludeCurrent && bar.Ticks >= sessionStart) continue;
                     bars.Add(bar);
                 }
 
@@ -1539,14 +1541,14 @@ namespace Charting
             for (int column = 0; column < count; column++)
             {
                 (int first, int end) = cache.ranges[column];
-                long from = cache.points[first].A;
+                long from = cache.points[first].Ticks;
                 // A column runs from its first bar's time to one bar length past its last bar. Its
-                // alert is the first complete one whose A falls in that half-open range.
-                long to = cache.points[end - 1].A + barMinutes * minute;
+                // alert is the first complete one whose StartTicks falls in that half-open range.
+                long to = cache.points[end - 1].Ticks + barMinutes * minute;
                 alertIndex[column] = -1;
                 nextAlertIndex[column] = -1;
                 for (int i = 0; config.Alerts != null && i < config.Alerts.Length; i++)
-                    if (config.Alerts[i].A >= from && config.Alerts[i].A < to && IsComplete(config.Alerts[i]))
+                    if (config.Alerts[i].StartTicks >= from && config.Alerts[i].StartTicks < to && IsComplete(config.Alerts[i]))
                     {
                         alertIndex[column] = i;
                         break;
@@ -1586,7 +1588,7 @@ namespace Charting
                     List<Marker> resampled = ChartData.Resample(cache.points, first, end, bucketMinutes * minute);
                     buckets.Add(resampled);
                     if (resampled.Count > 0)
-                        maxPerRow = Math.Max(maxPerRow, (int)((resampled[resampled.Count - 1].A - resampled[0].A) / (bucketMinutes * minute)) + 1);
+                        maxPerRow = Math.Max(maxPerRow, (int)((resampled[resampled.Count - 1].Ticks - resampled[0].Ticks) / (bucketMinutes * minute)) + 1);
                 }
 
                 cache.buckets = buckets;
@@ -1619,7 +1621,7 @@ namespace Charting
                     float right = left + columnWidth;
                     float candleRight = right - columnWidth * profileRatio;
                     List<Marker> columnBars = cache.buckets[column];
-                    long originTime = columnBars.Count > 0 ? columnBars[0].A : 0L;
+                    long originTime = columnBars.Count > 0 ? columnBars[0].Ticks : 0L;
                     float originX = left + 3f;
                     // A bucket maps to its slot centre: the origin is 3 px in, plus half a slot.
                     Func<long, float> mapX = time => originX + ((float)(time - originTime) / (float)bucketTicks + .5f) * pixelsPerBucket;
@@ -1628,8 +1630,8 @@ namespace Charting
                         Bar alert = config.Alerts[alertIndex[column]];
                         // Shade bounds are clamped to the column's left edge and the candle area's
                         // right edge. Under 2 px, nothing is shaded or zoned.
-                        float alertLeft = Math.Max(left + 1f, originX + (float)((double)(alert.A - originTime) / (double)bucketTicks) * pixelsPerBucket);
-                        float alertRight = Math.Min(candleRight - 1f, originX + (float)((double)(alert.a - originTime) / (double)bucketTicks) * pixelsPerBucket);
+                        float alertLeft = Math.Max(left + 1f, originX + (float)((double)(alert.StartTicks - originTime) / (double)bucketTicks) * pixelsPerBucket);
+                        float alertRight = Math.Min(candleRight - 1f, originX + (float)((double)(alert.EndTicks - originTime) / (double)bucketTicks) * pixelsPerBucket);
                         if (alertRight - alertLeft >= 2f)
                         {
                             using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, 16)))
@@ -1638,8 +1640,8 @@ namespace Charting
                             }
                         }
 
-                        long high = Math.Max(alert.B, alert.b);
-                        long low = Math.Min(alert.B, alert.b);
+                        long high = Math.Max(alert.FirstBound, alert.SecondBound);
+                        long low = Math.Min(alert.FirstBound, alert.SecondBound);
                         if (alertRight - alertLeft >= 2f && high >= minValue && low <= maxValue)
                         {
                             // Zone edges are clamped to the visible range, widened by half a value
@@ -1684,7 +1686,7 @@ namespace Charting
                         Bar nextAlert = config.Alerts[nextAlertIndex[column]];
                         using (Pen levelPen = new Pen(WithAlpha(ThemeContext.ApplyCurrentContrast(config.NeutralColor), 150), 1f) { DashStyle = DashStyle.Dash })
                         {
-                            foreach (long level in new[] { Math.Max(nextAlert.B, nextAlert.b), Math.Min(nextAlert.B, nextAlert.b) })
+                            foreach (long level in new[] { Math.Max(nextAlert.FirstBound, nextAlert.SecondBound), Math.Min(nextAlert.FirstBound, nextAlert.SecondBound) })
                                 if (level >= minValue && level <= maxValue)
                                 {
                                     float y = (float)Math.Floor((double)(valueToY((double)level) + 0.5f));
@@ -1696,8 +1698,8 @@ namespace Charting
                     if (alertIndex[column] >= 0)
                     {
                         Bar alert = config.Alerts[alertIndex[column]];
-                        // Without room for a profile, a 6 px strip at the column's right edge
-                        // shows the zone bracket. gur is passed as null, so no volume bars are
+                        // Without room for a profile, a 6 px strip at the column's right edge shows
+                        // the zone bracket. The levels are passed as null, so no volume bars are
                         // drawn.
                         RectangleF profileRect = profileRatio > 0f
                             ? RectangleF.FromLTRB(candleRight + 2f, area.Y, right - 4f, area.Bottom)
@@ -1710,8 +1712,8 @@ namespace Charting
                             }
                         }
 
-                        DrawProfile(g, profileRatio > 0f ? alert.gur : null, alert.gus, Math.Max(1, alert.gut), Math.Max(alert.B, alert.b), Math.Min(alert.B, alert.b),
-                            alert.C, profileRect, valueToY, minValue, maxValue, GetZoneColor(config), ThemeContext.ApplyCurrentContrast(config.DownColor));
+                        DrawProfile(g, profileRatio > 0f ? alert.ProfileLevels : null, alert.ProfileVolumes, Math.Max(1, alert.LevelStep), Math.Max(alert.FirstBound, alert.SecondBound), Math.Min(alert.FirstBound, alert.SecondBound),
+                            alert.PeakLevel, profileRect, valueToY, minValue, maxValue, GetZoneColor(config), ThemeContext.ApplyCurrentContrast(config.DownColor));
                     }
 
                     if (columnBars.Count > 0) DrawCandles(g, columnBars, mapX, pixelsPerBucket, valueToY, upColor, downColor);
@@ -1726,7 +1728,7 @@ namespace Charting
                         for (int i = 0; i < vwap.Length; i++)
                         {
                             if (double.IsNaN(vwap[i])) continue;
-                            float x = originX + (float)((double)(cache.points[firstIndex + i].A + halfBar - originTime) / (double)bucketTicks) * pixelsPerBucket;
+                            float x = originX + (float)((double)(cache.points[firstIndex + i].Ticks + halfBar - originTime) / (double)bucketTicks) * pixelsPerBucket;
                             // Stops at the first point past the candle area, so the line never
                             // enters the profile.
                             if (x > candleRight - 1f) break;
@@ -1826,8 +1828,8 @@ namespace Charting
                     // With ExchangeZone set, the date comes from the column's last bar in that
                     // zone; otherwise it comes from the first bar in local time.
                     DateTime date = config.ExchangeZone != null
-                        ? TimeWindowMath.ToLocalDate(cache.points[cache.ranges[i].Item2 - 1].A, config.ExchangeZone)
-                        : new DateTime(cache.points[cache.ranges[i].Item1].A, DateTimeKind.Utc).ToLocalTime();
+                        ? TimeWindowMath.ToLocalDate(cache.points[cache.ranges[i].Item2 - 1].Ticks, config.ExchangeZone)
+                        : new DateTime(cache.points[cache.ranges[i].Item1].Ticks, DateTimeKind.Utc).ToLocalTime();
                     // The date format depends on whether the column is 70 px wide. A date wider
                     // than the column less 4 px is not drawn.
                     string text = date.ToString(columnWidth >= 70f ? Labels.iD() : Labels.ic(), Invariant);
@@ -1874,11 +1876,11 @@ namespace Charting
                     long mid = snapshot.LastTicks + (snapshot.FirstValue - snapshot.LastTicks) / 2L;
                     bars.Add(new Marker
                     {
-                        A = snapshot.FirstTicks,
-                        a = snapshot.LastValue > 0L ? snapshot.LastValue : mid,
-                        B = snapshot.FirstValue,
-                        b = snapshot.LastTicks,
-                        C = snapshot.SampleCount > 0L ? snapshot.SampleCount : mid
+                        Ticks = snapshot.FirstTicks,
+                        Open = snapshot.LastValue > 0L ? snapshot.LastValue : mid,
+                        High = snapshot.FirstValue,
+                        Low = snapshot.LastTicks,
+                        Close = snapshot.SampleCount > 0L ? snapshot.SampleCount : mid
                     });
                 }
 
@@ -2037,26 +2039,26 @@ namespace Charting
             {
                 foreach (Marker bar in bars)
                 {
-                    int x = (int)Math.Floor((double)(timeToX(bar.A) + 0.5f));
-                    int high = (int)Math.Floor((double)(valueToY((double)bar.B) + 0.5f));
-                    int low = (int)Math.Floor((double)(valueToY((double)bar.b) + 0.5f));
+                    int x = (int)Math.Floor((double)(timeToX(bar.Ticks) + 0.5f));
+                    int high = (int)Math.Floor((double)(valueToY((double)bar.High) + 0.5f));
+                    int low = (int)Math.Floor((double)(valueToY((double)bar.Low) + 0.5f));
                     // A body under 3 px is drawn as one coloured high-low line instead of a wick
                     // plus a body. Slots below about 3.2 px give a body of 0 or 1.
                     if (bodyWidth < 3)
-                        g.DrawLine(bar.C >= bar.a ? upLine : downLine, x, high, x, Math.Max(high + 1, low));
+                        g.DrawLine(bar.Close >= bar.Open ? upLine : downLine, x, high, x, Math.Max(high + 1, low));
                     else
                     {
                         g.DrawLine(wickPen, x, high, x, Math.Max(high + 1, low));
-                        int open = (int)Math.Floor((double)(valueToY((double)bar.a) + 0.5f));
-                        int close = (int)Math.Floor((double)(valueToY((double)bar.C) + 0.5f));
+                        int open = (int)Math.Floor((double)(valueToY((double)bar.Open) + 0.5f));
+                        int close = (int)Math.Floor((double)(valueToY((double)bar.Close) + 0.5f));
                         int top = Math.Min(open, close);
                         // The body is at least one pixel tall, so a bar whose open and close fall
                         // on the same row still shows.
                         int bottom = Math.Max(Math.Max(open, close), top + 1);
-                        if (bar.C >= bar.a)
+                        if (bar.Close >= bar.Open)
                         {
-                            // Bars whose C is at least a are hollow: they are filled with the
-                            // background and then outlined. All other bars are solid.
+                            // Bars whose close is at least the open are hollow: they are filled
+                            // with the background and then outlined. All other bars are solid.
                             g.FillRectangle(hollowFill, x - bodyWidth / 2, top, bodyWidth, bottom - top);
                             // A 1 px pen outline covers width + 1 columns and height + 1 rows. So
                             // the outline width is bodyWidth - 1 to match the filled body. For the
@@ -2202,9 +2204,9 @@ namespace Charting
             int anchorIndex = -1;
             for (int i = 0; i < visible.Count; i++)
             {
-                anchors.Add(valueToY(visible[i].A));
-                // The anchor is the first visible label whose guo is 0 or less.
-                if (visible[i].guo <= 0 && anchorIndex < 0) anchorIndex = i;
+                anchors.Add(valueToY(visible[i].Price));
+                // The anchor is the first visible label whose Priority is 0 or less.
+                if (visible[i].Priority <= 0 && anchorIndex < 0) anchorIndex = i;
             }
 
             float[] positions = ChartData.LayoutAround(anchors, anchorIndex, rowHeight, plot.Y, plot.Bottom);
@@ -2233,9 +2235,9 @@ namespace Charting
             {
                 Annotation label = entry.Item2;
                 Color textColor, fillColor;
-                // Kind a picks the colours. The tint is blended over the background into an opaque
+                // Kind picks the colours. The tint is blended over the background into an opaque
                 // fill, so grid lines under the box do not show through.
-                switch (label.a)
+                switch (label.Kind)
                 {
                     case 0:
                         textColor = ThemeContext.GetCurrent().SurfaceBottom;
@@ -2279,7 +2281,7 @@ namespace Charting
                         break;
                 }
 
-                Font font = label.a == 0 ? BoldFont : SmallFont;
+                Font font = label.Kind == 0 ? BoldFont : SmallFont;
                 float x = axis.X + 4f;
                 using (SolidBrush fill = new SolidBrush(fillColor))
                 {
@@ -2287,14 +2289,14 @@ namespace Charting
                 }
 
                 // A badge pushes the text 14 px to the right.
-                if (label.B > 0)
+                if (label.Badge > 0)
                 {
-                    DrawBadge(g, axis.X + 3f, (float)Math.Floor((double)(entry.Item1 + (rowHeight - 12f) / 2f)), label.B);
+                    DrawBadge(g, axis.X + 3f, (float)Math.Floor((double)(entry.Item1 + (rowHeight - 12f) / 2f)), label.Badge);
                     x += 14f;
                 }
 
-                string text = Ellipsize(g, label.gup, font, axis.Right - x - 2f);
-                float tickY = (float)Math.Floor((double)(valueToY(label.A) + 0.5f));
+                string text = Ellipsize(g, label.Text, font, axis.Right - x - 2f);
+                float tickY = (float)Math.Floor((double)(valueToY(label.Price) + 0.5f));
                 using (Pen tickPen = new Pen(WithAlpha(textColor, 200), 1f))
                 {
                     // A 4 px tick left of the axis marks the label's true price, because layout
@@ -2436,11 +2438,11 @@ namespace Charting
         private static void DrawOverlayMarker(Graphics g, RectangleF plot, RectangleF axis, OverlayOptions overlay, long minValue, long maxValue,
             Func<double, float> valueToY, double scale)
         {
-            Color color = overlay.gws.IsEmpty ? ThemeContext.GetCurrent().Accent : overlay.gws;
+            Color color = overlay.Color.IsEmpty ? ThemeContext.GetCurrent().Accent : overlay.Color;
             // Out of range, the marker pins to the top or bottom edge with a direction prefix and
             // no line.
-            bool inRange = overlay.gwq >= minValue && !(overlay.gwq > maxValue);
-            float y = inRange ? valueToY(overlay.gwq) : overlay.gwq > maxValue ? plot.Y : plot.Bottom;
+            bool inRange = overlay.Price >= minValue && !(overlay.Price > maxValue);
+            float y = inRange ? valueToY(overlay.Price) : overlay.Price > maxValue ? plot.Y : plot.Bottom;
             if (inRange)
             {
                 using (Pen linePen = new Pen(WithAlpha(color, 190), 1f)
@@ -2452,14 +2454,14 @@ namespace Charting
                 }
             }
 
-            string text = (inRange ? Labels.G() : overlay.gwq > maxValue ? Labels.iP() : Labels.io()) +
-                          FormatPrice(scale, overlay.gwq);
+            string text = (inRange ? Labels.G() : overlay.Price > maxValue ? Labels.iP() : Labels.io()) +
+                          FormatPrice(scale, overlay.Price);
             SizeF size = g.MeasureString(text, MonoFont);
             float boxWidth = size.Width + 6f;
             float boxHeight = size.Height + 2f;
             float boxY = inRange
                 ? y - boxHeight / 2f
-                : overlay.gwq > maxValue
+                : overlay.Price > maxValue
                     ? plot.Y + 1f
                     : plot.Bottom - boxHeight - 1f;
             RectangleF box = new RectangleF(plot.Right - boxWidth - 2f, boxY, boxWidth, boxHeight);
@@ -2514,8 +2516,8 @@ namespace Charting
             // Detail 2 or more gives no range caption. Detail 0 adds a prefix; detail 1 is the
             // bare low-to-high range.
             if (detail >= 2) return Labels.G();
-            string range = FormatPrice(config.ScaleFactor, Math.Min(bar.B, bar.b)) + Labels.cc() +
-                           FormatPrice(config.ScaleFactor, Math.Max(bar.B, bar.b));
+            string range = FormatPrice(config.ScaleFactor, Math.Min(bar.FirstBound, bar.SecondBound)) + Labels.cc() +
+                           FormatPrice(config.ScaleFactor, Math.Max(bar.FirstBound, bar.SecondBound));
             return detail == 0 ? Labels.iT() + range : range;
         }
 

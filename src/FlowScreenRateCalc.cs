@@ -34,7 +34,7 @@ namespace Charting {
             int count = System.Math.Min(samples != null ? samples.Count : 0, values != null ? values.Length : 0);
             System.Collections.Generic.List<double> selected = new System.Collections.Generic.List<double>(count);
             for (int i = 0; i < count; i++) {
-                if (samples[i].A >= sinceTicks && !double.IsNaN(values[i])) selected.Add(values[i]);
+                if (samples[i].Ticks >= sinceTicks && !double.IsNaN(values[i])) selected.Add(values[i]);
             }
             return selected.Count >= RateAnalyzer.MinimumSamples ? Median(selected) : double.NaN;
         }
@@ -58,12 +58,12 @@ namespace Charting {
             long maxGap = System.Math.Max(1, minutes) * 600000000L;
             for (int i = 0; i < count; i++) {
                 Sample current = samples[i];
-                double range = System.Math.Max(0.0, current.hbm - current.a);
-                // The previous B widens the range only when the gap is at most one interval.
-                // Across a longer gap, only this bar's own hbm minus a counts.
-                if (i > 0 && (current.A - samples[i - 1].A) <= maxGap) {
-                    double previousClose = samples[i - 1].B;
-                    range = System.Math.Max(range, System.Math.Max(System.Math.Abs(current.hbm - previousClose), System.Math.Abs(current.a - previousClose)));
+                double range = System.Math.Max(0.0, current.High - current.Low);
+                // The previous close widens the range only when the gap is at most one interval.
+                // Across a longer gap, only this bar's own high minus low counts.
+                if (i > 0 && (current.Ticks - samples[i - 1].Ticks) <= maxGap) {
+                    double previousClose = samples[i - 1].Close;
+                    range = System.Math.Max(range, System.Math.Max(System.Math.Abs(current.High - previousClose), System.Math.Abs(current.Low - previousClose)));
                 }
                 result[i] = range / scale;
             }
@@ -72,11 +72,11 @@ namespace Charting {
 
         public static double ComputeTrueRange(System.Collections.Generic.IList<Sample> samples, Sample current, int minutes, double scale) {
             if (!(scale > 0)) return double.NaN;
-            double range = System.Math.Max(0.0, current.hbm - current.a);
+            double range = System.Math.Max(0.0, current.High - current.Low);
             int count = samples != null ? samples.Count : 0;
-            if (count > 0 && (current.A - samples[count - 1].A) <= System.Math.Max(1, minutes) * 600000000L) {
-                double previousClose = samples[count - 1].B;
-                range = System.Math.Max(range, System.Math.Max(System.Math.Abs(current.hbm - previousClose), System.Math.Abs(current.a - previousClose)));
+            if (count > 0 && (current.Ticks - samples[count - 1].Ticks) <= System.Math.Max(1, minutes) * 600000000L) {
+                double previousClose = samples[count - 1].Close;
+                range = System.Math.Max(range, System.Math.Max(System.Math.Abs(current.High - previousClose), System.Math.Abs(current.Low - previousClose)));
             }
             return range / scale;
         }
@@ -108,8 +108,8 @@ namespace Charting {
             if (periods < 1 || count < periods) return double.NaN;
             double weightSum = 0.0, weightedSum = 0.0;
             for (int i = count - periods; i < count; i++) {
-                // Negative b counts as zero weight. If every weight is zero, the result is NaN.
-                double weight = System.Math.Max(0.0, samples[i].b);
+                // Negative volume counts as zero weight. If every weight is zero, the result is NaN.
+                double weight = System.Math.Max(0.0, samples[i].Volume);
                 weightSum += weight;
                 weightedSum += values[i] * weight;
             }
@@ -152,14 +152,14 @@ namespace Charting {
             int count = System.Math.Min(samples != null ? samples.Count : 0, values != null ? values.Length : 0);
             for (int i = 0; i < count; i++) {
                 Sample sample = samples[i];
-                if (sample.A < sinceTicks) continue;
-                int bucket = GetLocalBucket(sample.A, minutes, timeZone);
+                if (sample.Ticks < sinceTicks) continue;
+                int bucket = GetLocalBucket(sample.Ticks, minutes, timeZone);
                 if (bucket < 0 || bucket >= bucketCount) continue;
                 (valueLists[bucket] ??= new System.Collections.Generic.List<double>()).Add(values[i]);
-                (weightLists[bucket] ??= new System.Collections.Generic.List<double>()).Add(System.Math.Max(0.0, sample.b));
-                // Ratios exist only where b is positive, so a ratio bucket can have fewer entries
-                // than the value bucket. The ratio is per 1000 of b.
-                if (sample.b > 0) (ratioLists[bucket] ??= new System.Collections.Generic.List<double>()).Add(values[i] / sample.b * 1000.0);
+                (weightLists[bucket] ??= new System.Collections.Generic.List<double>()).Add(System.Math.Max(0.0, sample.Volume));
+                // Ratios exist only where Volume is positive, so a ratio bucket can have fewer
+                // entries than the value bucket. The ratio is per 1000 of Volume.
+                if (sample.Volume > 0) (ratioLists[bucket] ??= new System.Collections.Generic.List<double>()).Add(values[i] / sample.Volume * 1000.0);
                 usedCount++;
             }
             for (int bucket = 0; bucket < bucketCount; bucket++) {
@@ -182,7 +182,7 @@ namespace Charting {
             double sum = 0.0;
             int found = 0;
             for (int i = count - periods; i < count; i++) {
-                int bucket = GetLocalBucket(samples[i].A, minutes, timeZone);
+                int bucket = GetLocalBucket(samples[i].Ticks, minutes, timeZone);
                 if (bucket < 0 || bucket >= bucketValues.Length || double.IsNaN(bucketValues[bucket])) continue;
                 sum += bucketValues[bucket];
                 found++;
@@ -212,13 +212,13 @@ namespace Charting {
             }
 
             int count = result.SampleCount;
-            if (count > 0) result.LastTicks = samples[count - 1].A;
+            if (count > 0) result.LastTicks = samples[count - 1].Ticks;
             double[] ranges = ComputeNormalizedRanges(samples, minutes, scale);
             result.AverageRate = ExponentialAverage(ranges, periods);
             result.WeightedAverage = ComputeWeightedAverage(ranges, samples, periods);
             if (hasReference) {
-                result.ReferenceTicks = reference.A;
-                result.ReferenceWeight = System.Math.Max(0.0, reference.b);
+                result.ReferenceTicks = reference.Ticks;
+                result.ReferenceWeight = System.Math.Max(0.0, reference.Volume);
                 result.ReferenceRate = ComputeTrueRange(samples, reference, minutes, scale);
                 // ComputeTrueRange measures against the last sample in the list, so the reference
                 // is treated as the bar following it.
@@ -234,7 +234,7 @@ namespace Charting {
             if (count >= periods && periods > 0) {
                 double weightSum = 0.0, rangeSum = 0.0;
                 for (int i = count - periods; i < count; i++) {
-                    weightSum += System.Math.Max(0.0, samples[i].b);
+                    weightSum += System.Math.Max(0.0, samples[i].Volume);
                     rangeSum += ranges[i];
                 }
                 result.MeanWeight = weightSum / periods;

@@ -434,13 +434,13 @@ namespace Charting
                     description += " (+" + merged + " ≤" + Math.Max(0L, cfg.ClusterGap).ToString(culture) + "t)";
                 levels.Add(new Trade
                 {
-                    A = cluster.Item1,
-                    gvd = cluster.Item2,
-                    a = rank + 1,
-                    gve = KindLabel(cluster.Item2, cfg.LabelStyle),
-                    gvf = KindShortLabel(cluster.Item2),
-                    B = description,
-                    b = merged
+                    Price = cluster.Item1,
+                    Kind = cluster.Item2,
+                    Rank = rank + 1,
+                    Label = KindLabel(cluster.Item2, cfg.LabelStyle),
+                    ShortLabel = KindShortLabel(cluster.Item2),
+                    Description = description,
+                    MergedLabels = merged
                 });
             }
 

@@ -170,86 +170,82 @@ namespace Charting
     }
 
     /// <summary>
-    /// A key level picked by LevelPlanner.BuildLevels. A is the price in raw units, gvd the level
-    /// kind, a the rank from 1, gve and gvf the label and short label, B the description and b the
-    /// merged kinds.
+    /// A key level picked by LevelPlanner.BuildLevels, its price in raw units and its rank from 1.
     /// </summary>
     internal sealed class Trade
     {
-        public long A;
-        public int gvd;
-        public int a;
-        public string gve = "";
-        public string gvf = "";
-        public string B = "";
-        public string b = "";
+        public long Price;
+        public int Kind;
+        public int Rank;
+        public string Label = "";
+        public string ShortLabel = "";
+        public string Description = "";
+        public string MergedLabels = "";
     }
 
     /// <summary>
-    /// One bar for RateAnalyzer: A the UTC ticks, a the low, hbm the high, B the close and b the
-    /// weight (volume).
+    /// One bar for RateAnalyzer, at UTC ticks; the volume is its weight.
     /// </summary>
     internal struct Sample
     {
-        public long A;
-        public double a;
-        public double hbm;
-        public double B;
-        public double b;
+        public long Ticks;
+        public double Low;
+        public double High;
+        public double Close;
+        public double Volume;
     }
 
     /// <summary>
-    /// An alert: A the start ticks, a the end ticks, B and b the range bounds in raw units (either
-    /// order), C the peak level (long.MinValue when unset), and the profile levels gur with their
-    /// volumes gus, gut values to a level.
+    /// An alert: its start and end ticks, the range bounds in raw units (either order), the peak
+    /// level (long.MinValue when unset), and the profile levels with their volumes, LevelStep
+    /// values to a level.
     /// </summary>
     internal struct Bar
     {
-        public long A;
-        public long a;
-        public long B;
-        public long b;
-        public long C;
-        public long[] gur;
-        public float[] gus;
-        public int gut;
+        public long StartTicks;
+        public long EndTicks;
+        public long FirstBound;
+        public long SecondBound;
+        public long PeakLevel;
+        public long[] ProfileLevels;
+        public float[] ProfileVolumes;
+        public int LevelStep;
     }
 
     /// <summary>
-    /// A candle in raw units: A the time, a the open, B the high, b the low and C the close.
+    /// A candle in raw units.
     /// </summary>
     internal sealed class Marker
     {
-        public long A;
-        public long a;
-        public long B;
-        public long b;
-        public long C;
+        public long Ticks;
+        public long Open;
+        public long High;
+        public long Low;
+        public long Close;
     }
 
     /// <summary>
-    /// A price label on the axis: A the price, guo the priority (0 is the anchor label), a the
-    /// kind that picks the colours, B the badge number (0 for none), gup the text and guq pinned.
+    /// A price label on the axis: Priority 0 is the anchor label, Kind picks the colours and
+    /// Badge is the badge number (0 for none).
     /// </summary>
     internal struct Annotation
     {
-        public long A;
-        public int guo;
-        public int a;
-        public int B;
-        public string gup;
-        public bool guq;
+        public long Price;
+        public int Priority;
+        public int Kind;
+        public int Badge;
+        public string Text;
+        public bool Pinned;
     }
 
     /// <summary>
-    /// The overlay price marker: A shown, gwq the price in raw units, gws the colour (empty uses
-    /// the accent).
+    /// The overlay price marker, its price in raw units; an empty Color uses the accent.
     /// </summary>
     internal struct OverlayOptions
     {
-        public bool A;
-        public long gwq;
-        public Color gws;
+        public bool Visible;
+        public long Price;
+        public Color Color;
     }
 
     /// <summary>

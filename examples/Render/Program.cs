@@ -74,7 +74,7 @@ namespace Render
                     Weight = (float)r.Volume, Scale = Raw(r.Close) * r.Volume
                 }).ToArray()
             };
-            List<Marker> earlier = rows.Where(r => r.Time < current).Select(r => new Marker { A = r.Time, a = Raw(r.Open), B = Raw(r.High), b = Raw(r.Low), C = Raw(r.Close) }).ToList();
+            List<Marker> earlier = rows.Where(r => r.Time < current).Select(r => new Marker { Ticks = r.Time, Open = Raw(r.Open), High = Raw(r.High), Low = Raw(r.Low), Close = Raw(r.Close) }).ToList();
             config.Markers = ChartData.Resample(earlier, 0, earlier.Count, config.HistoryLength * Minute).ToArray();
             config.PeakTicks = Profile(today, out config.Timestamps, out config.Values);
             List<Bar> alerts = new List<Bar>();
@@ -82,13 +82,13 @@ namespace Render
             {
                 List<Row> session = rows.Where(r => r.Time >= starts[k] && r.Time < starts[k + 1]).ToList();
                 if (session.Count == 0) continue;
-                Bar alert = new Bar { A = session[0].Time, a = session[session.Count - 1].Time + Minute, B = Raw(session.Max(r => r.High)), b = Raw(session.Min(r => r.Low)), gut = 1 };
-                alert.C = Profile(session, out alert.gur, out alert.gus);
+                Bar alert = new Bar { StartTicks = session[0].Time, EndTicks = session[session.Count - 1].Time + Minute, FirstBound = Raw(session.Max(r => r.High)), SecondBound = Raw(session.Min(r => r.Low)), LevelStep = 1 };
+                alert.PeakLevel = Profile(session, out alert.ProfileLevels, out alert.ProfileVolumes);
                 alerts.Add(alert);
             }
 
             config.Alerts = alerts.ToArray();
-            List<Sample> samples = rows.Select(r => new Sample { A = r.Time, a = r.Low, hbm = r.High, B = r.Close, b = r.Volume }).ToList();
+            List<Sample> samples = rows.Select(r => new Sample { Ticks = r.Time, Low = r.Low, High = r.High, Close = r.Close, Volume = r.Volume }).ToList();
             AnalysisResult analysis = RateAnalyzer.Analyze(samples.GetRange(0, samples.Count - 1), true, samples[samples.Count - 1], 1, 14, tick, TimeZoneInfo.Utc, last, 20);
             AnnotationItem item = new AnnotationItem { LabelText = name, AnchorTicks = last, Owner = analysis, FillColor = config.UpColor, TextColor = config.DownColor };
 
@@ -117,7 +117,7 @@ namespace Render
 
             Say($"analysis: SmoothedRate {analysis.SmoothedRate:0.###}, SignalToNoise {analysis.SignalToNoise:0.###}, Label {analysis.Label}, Message {analysis.Message}");
             foreach (Trade trade in ChartRenderer.LoadTrades(item, config))
-                Say($"level {trade.a}: {Price(trade.A)} {trade.gve} - {trade.B}");
+                Say($"level {trade.Rank}: {Price(trade.Price)} {trade.Label} - {trade.Description}");
             return 0;
         }
 

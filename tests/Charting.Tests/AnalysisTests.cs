@@ -10,7 +10,7 @@ namespace Charting.Tests
     {
         static readonly long Minute = TimeSpan.TicksPerMinute;
 
-        static Sample Bar(long ticks, double low, double high, double close) => new Sample { A = ticks, a = low, hbm = high, B = close, b = 100d };
+        static Sample Bar(long ticks, double low, double high, double close) => new Sample { Ticks = ticks, Low = low, High = high, Close = close, Volume = 100d };
 
         [Fact]
         public void AnalyzeMeasuresRatesAgainstTheSameMinutesOfEarlierDays()
@@ -21,8 +21,8 @@ namespace Charting.Tests
             for (int day = 0; day < 5; day++)
                 for (int i = 0; i < 20; i++)
                     samples.Add(Bar(first.AddDays(day).AddMinutes(i).Ticks, 98d, 102d, 100d));
-            long last = samples[samples.Count - 1].A;
-            Sample reference = new Sample { A = last + Minute, a = 100d, hbm = 110d, B = 105d, b = 100d };
+            long last = samples[samples.Count - 1].Ticks;
+            Sample reference = new Sample { Ticks = last + Minute, Low = 100d, High = 110d, Close = 105d, Volume = 100d };
 
             AnalysisResult result = RateAnalyzer.Analyze(samples, true, reference, 1, 14, 1d, TimeZoneInfo.Utc, last, 20);
 
@@ -55,14 +55,14 @@ namespace Charting.Tests
 
             // The session high 111 joins the previous high's cluster; 130 waits for a fifth slot
             // and 200 is beyond the merge tolerance.
-            Assert.Equal(new long[] { 110, 100, 95, 90 }, levels.Select(l => l.A));
-            Assert.Equal(new[] { 1, 2, 3, 4 }, levels.Select(l => l.a));
-            Assert.Equal(LevelPlanner.KindPrevHigh, levels[0].gvd);
-            Assert.Equal(LevelPlanner.KindLabel(LevelPlanner.KindSessionHigh, 0), levels[0].b);
-            Assert.EndsWith("≤3t)", levels[0].B);
+            Assert.Equal(new long[] { 110, 100, 95, 90 }, levels.Select(l => l.Price));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, levels.Select(l => l.Rank));
+            Assert.Equal(LevelPlanner.KindPrevHigh, levels[0].Kind);
+            Assert.Equal(LevelPlanner.KindLabel(LevelPlanner.KindSessionHigh, 0), levels[0].MergedLabels);
+            Assert.EndsWith("≤3t)", levels[0].Description);
 
             settings.MaxLevels = 5;
-            Assert.Contains(LevelPlanner.BuildLevels(settings), l => l.A == 130 && l.gvd == LevelPlanner.KindRangeHigh);
+            Assert.Contains(LevelPlanner.BuildLevels(settings), l => l.Price == 130 && l.Kind == LevelPlanner.KindRangeHigh);
         }
 
         [Fact]
@@ -76,7 +76,7 @@ namespace Charting.Tests
             // The first alert gives the previous high 1009 and its peak 1003, the series the high
             // 1015 and the alert's profile the low end 1000.
             Assert.Equal(new[] { (1015L, LevelPlanner.KindWeekHigh), (1009L, LevelPlanner.KindPrevHigh), (1003L, LevelPlanner.KindSessionHigh), (1000L, LevelPlanner.KindMonthLow) },
-                trades.Select(t => (t.A, t.gvd)));
+                trades.Select(t => (t.Price, t.Kind)));
             Assert.Empty(ChartRenderer.LoadTrades(item, new IndicatorConfig { ScaleFactor = 0.25 }));
         }
 

@@ -9,7 +9,7 @@ namespace Charting.Tests
     {
         static readonly long Minute = TimeSpan.TicksPerMinute;
 
-        static Marker At(long minutes, long open, long high, long low, long close) => new Marker { A = minutes * Minute, a = open, B = high, b = low, C = close };
+        static Marker At(long minutes, long open, long high, long low, long close) => new Marker { Ticks = minutes * Minute, Open = open, High = high, Low = low, Close = close };
 
         [Fact]
         public void RangesReadFromTheFifthLatestSessionAndArePadded()
@@ -54,7 +54,7 @@ namespace Charting.Tests
 
             List<Marker> buckets = ChartData.Resample(bars, 0, bars.Count, 5 * Minute);
             Assert.Equal(new[] { (0L, 10L, 16L, 9L, 13L), (5 * Minute, 13L, 13L, 5L, 6L), (10 * Minute, 6L, 30L, 6L, 20L) },
-                buckets.Select(b => (b.A, b.a, b.B, b.b, b.C)));
+                buckets.Select(b => (b.Ticks, b.Open, b.High, b.Low, b.Close)));
         }
 
         [Fact]
@@ -72,16 +72,16 @@ namespace Charting.Tests
         {
             List<Annotation> labels = new List<Annotation>
             {
-                new Annotation { A = 150, guo = 2 }, new Annotation { A = 120, guo = 1 }, new Annotation { A = 100, guq = true },
-                new Annotation { A = 80, guo = 1 }, new Annotation { A = 130, guo = 1 }, new Annotation { A = 70, guo = 3 }, new Annotation { A = 500 }
+                new Annotation { Price = 150, Priority = 2 }, new Annotation { Price = 120, Priority = 1 }, new Annotation { Price = 100, Pinned = true },
+                new Annotation { Price = 80, Priority = 1 }, new Annotation { Price = 130, Priority = 1 }, new Annotation { Price = 70, Priority = 3 }, new Annotation { Price = 500 }
             };
             List<Annotation> shown = ChartData.PartitionMarkersCore(labels, 0, 200, 100, 4, 2, 1, out int hiddenAbove, out int hiddenBelow, out string aboveText, out string belowText);
-            Assert.Equal(new long[] { 130, 120, 100, 80 }, shown.Select(l => l.A));
+            Assert.Equal(new long[] { 130, 120, 100, 80 }, shown.Select(l => l.Price));
             Assert.Equal((1, 1), (hiddenAbove, hiddenBelow));
             Assert.NotEmpty(aboveText);
             Assert.NotEmpty(belowText);
             // An unset anchor stands at the range's middle, 100 here.
-            Assert.Equal(shown.Select(l => l.A), ChartData.PartitionMarkersCore(labels, 0, 200, long.MinValue, 4, 2, 1, out _, out _, out _, out _).Select(l => l.A));
+            Assert.Equal(shown.Select(l => l.Price), ChartData.PartitionMarkersCore(labels, 0, 200, long.MinValue, 4, 2, 1, out _, out _, out _, out _).Select(l => l.Price));
 
             Assert.Equal(new[] { 89f, 100f, 195f }, ChartData.LayoutAround(new List<float> { 100f, 105f, 200f }, 1, 10f, 0f, 300f));
             Assert.Equal(new[] { 0f, 11f }, ChartData.LayoutAround(new List<float> { 2f, 4f }, 1, 10f, 0f, 300f));
@@ -91,7 +91,7 @@ namespace Charting.Tests
 
     public class CandlePatternsTests
     {
-        static Bar Range(long start, long high, long low, long peak = long.MinValue) => new Bar { A = start, a = start + 10, B = high, b = low, C = peak };
+        static Bar Range(long start, long high, long low, long peak = long.MinValue) => new Bar { StartTicks = start, EndTicks = start + 10, FirstBound = high, SecondBound = low, PeakLevel = peak };
 
         [Fact]
         public void PairsAreClassifiedAgainstThePreviousRange()
@@ -101,7 +101,7 @@ namespace Charting.Tests
             {
                 (Range(20, 120, 112), CandlePattern.a), (Range(20, 115, 105), CandlePattern.B), (Range(20, 100, 110), CandlePattern.b),
                 (Range(20, 108, 102), CandlePattern.C), (Range(20, 115, 95), CandlePattern.c), (Range(20, 105, 95), CandlePattern.D),
-                (Range(20, 90, 80), CandlePattern.d), (new Bar { A = 20, a = 20, B = 120, b = 112 }, CandlePattern.A)
+                (Range(20, 90, 80), CandlePattern.d), (new Bar { StartTicks = 20, EndTicks = 20, FirstBound = 120, SecondBound = 112 }, CandlePattern.A)
             };
             foreach (var (current, expected) in cases)
             {
@@ -115,10 +115,10 @@ namespace Charting.Tests
         public void PatternsAreListedOldestFirstAndSummarized()
         {
             // Newest first, with an incomplete alert between the newest two.
-            Bar[] alerts = { Range(40, 130, 118, 125), new Bar { A = 35, B = long.MinValue }, Range(30, 120, 108, 115), Range(20, 110, 101, 105), Range(10, 112, 100) };
+            Bar[] alerts = { Range(40, 130, 118, 125), new Bar { StartTicks = 35, FirstBound = long.MinValue }, Range(30, 120, 108, 115), Range(20, 110, 101, 105), Range(10, 112, 100) };
             List<(Bar, CandlePattern)> listed = CandlePatterns.ListPatterns(alerts, 5);
-            Assert.Equal(new[] { (10L, CandlePattern.C), (20L, CandlePattern.B), (30L, CandlePattern.B) }, listed.Select(p => (p.Item1.A - 10, p.Item2)));
-            Assert.Equal(40L, CandlePatterns.ListPatterns(alerts, 1).Single().Item1.A);
+            Assert.Equal(new[] { (10L, CandlePattern.C), (20L, CandlePattern.B), (30L, CandlePattern.B) }, listed.Select(p => (p.Item1.StartTicks - 10, p.Item2)));
+            Assert.Equal(40L, CandlePatterns.ListPatterns(alerts, 1).Single().Item1.StartTicks);
             Assert.Empty(CandlePatterns.ListPatterns(null, 5));
 
             Assert.Equal((4, 2, 0, 1, 10d), CandlePatterns.Summarize(alerts, 4));

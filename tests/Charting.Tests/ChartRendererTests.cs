@@ -26,8 +26,8 @@ namespace Charting.Tests
                 long start = Session - day * Day;
                 starts.Add(start);
                 for (int hour = 0; hour < 24; hour++)
-                    markers.Add(new Marker { A = start + hour * 60 * Minute, a = 1000 + day, B = 1006 + day + hour % 3, b = 996 + day, C = 1002 + day });
-                alerts.Insert(0, new Bar { A = start, a = start + Day, B = 1008 + day, b = 996 + day, C = 1002 + day, gur = new long[] { 1000, 1002 }, gus = new float[] { 5f, 9f }, gut = 1 });
+                    markers.Add(new Marker { Ticks = start + hour * 60 * Minute, Open = 1000 + day, High = 1006 + day + hour % 3, Low = 996 + day, Close = 1002 + day });
+                alerts.Insert(0, new Bar { StartTicks = start, EndTicks = start + Day, FirstBound = 1008 + day, SecondBound = 996 + day, PeakLevel = 1002 + day, ProfileLevels = new long[] { 1000, 1002 }, ProfileVolumes = new float[] { 5f, 9f }, LevelStep = 1 });
             }
 
             starts.Add(Session);
