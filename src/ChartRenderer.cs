@@ -2529,7 +2529,7 @@ namespace Charting
             return scaled.ToString(Labels.aW() + RoundingDigits(scale).ToString(Invariant), Invariant);
         }
 
-        internal static int RoundingDigits(double scale) => global::A.Z.A(scale);
+        internal static int RoundingDigits(double scale) => PriceDigits.ForScale(scale);
 
         private static string FormatCompact(double value)
             => value >= 10000d
