@@ -516,7 +516,7 @@ namespace Charting
                 TextRow head = TextRow.Create(analysis.IntervalMinutes > 0
                         ? Labels.hy() + analysis.IntervalMinutes.ToString(Invariant) + Labels.aN()
                         : Labels.hx(),
-                    Indicator18.Indicator18.DeskT(analysis.SmoothedRate),
+                    Indicator18.Indicator18.FormatRate(analysis.SmoothedRate),
                     primary, true);
                 // Signal-to-noise and Label go into the head row's leading text, but only when the
                 // ratio is a number.
@@ -531,9 +531,9 @@ namespace Charting
                 rows.Add(head);
                 if (detail >= 2)
                 {
-                    rows.Add(TextRow.Create(Labels.hz(), Indicator18.Indicator18.DeskT(analysis.WeightedSmoothed), secondary));
-                    rows.Add(TextRow.Create(Labels.IA(), Indicator18.Indicator18.DeskT(analysis.TypicalVariation), secondary));
-                    if (!double.IsNaN(analysis.RecentMean)) rows.Add(TextRow.Create(Labels.Ia(), Indicator18.Indicator18.DeskT(analysis.RecentMean), secondary));
+                    rows.Add(TextRow.Create(Labels.hz(), Indicator18.Indicator18.FormatRate(analysis.WeightedSmoothed), secondary));
+                    rows.Add(TextRow.Create(Labels.IA(), Indicator18.Indicator18.FormatRate(analysis.TypicalVariation), secondary));
+                    if (!double.IsNaN(analysis.RecentMean)) rows.Add(TextRow.Create(Labels.Ia(), Indicator18.Indicator18.FormatRate(analysis.RecentMean), secondary));
                     if (!double.IsNaN(analysis.Ratio))
                         rows.Add(TextRow.Create(Labels.IB(),
                             Labels.Ib() + analysis.Ratio.ToString(Labels.cI(), Invariant),
@@ -543,8 +543,8 @@ namespace Charting
                     rows.Add(TextRow.Create(Labels.IC() + (double.IsNaN(analysis.Ratio)
                                 ? Labels.G()
                                 : Labels.Ic()),
-                        Indicator18.Indicator18.DeskT(analysis.WeightedSmoothed) + Labels.aB() +
-                        Indicator18.Indicator18.DeskT(analysis.TypicalVariation) + (double.IsNaN(analysis.Ratio)
+                        Indicator18.Indicator18.FormatRate(analysis.WeightedSmoothed) + Labels.aB() +
+                        Indicator18.Indicator18.FormatRate(analysis.TypicalVariation) + (double.IsNaN(analysis.Ratio)
                             ? Labels.G()
                             : Labels.ID() + analysis.Ratio.ToString(Labels.cI(), Invariant)),
                         secondary));
@@ -1030,7 +1030,7 @@ namespace Charting
             Color color = ThemeContext.GetCurrent().TextSecondary;
             AnalysisResult analysis = ChartOptions.Default.ShowLevels ? item?.Owner : null;
             if (analysis != null && !double.IsNaN(analysis.SmoothedRate))
-                parts.Add(Labels.hy() + Indicator18.Indicator18.DeskT(analysis.SmoothedRate) +
+                parts.Add(Labels.hy() + Indicator18.Indicator18.FormatRate(analysis.SmoothedRate) +
                           (double.IsNaN(analysis.SignalToNoise)
                               ? Labels.G()
                               : Labels.hZ() + analysis.SignalToNoise.ToString(Labels.cI(), Invariant)));

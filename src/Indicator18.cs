@@ -47,7 +47,7 @@ namespace Indicator18
         /// A rate figure for the side panel and the summary line: two decimals below 10, one below
         /// 100, none above, and a dash for NaN.
         /// </summary>
-        public static string DeskT(double value)
+        public static string FormatRate(double value)
         {
             if (double.IsNaN(value)) return "-";
             double magnitude = Math.Abs(value);
