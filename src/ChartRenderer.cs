@@ -109,9 +109,8 @@ namespace Charting
                 }
 
                 DrawHeader(g, bounds, item, config, nowTicks);
-                // The header band is 34 px, the same as HeaderHeight. The divider sits 3 px above
-                // its bottom.
-                float top = bounds.Y + 34f;
+                // The divider sits 3 px above the bottom of the header band.
+                float top = bounds.Y + HeaderHeight;
                 using (Pen divider = new Pen(WithAlpha(ThemeContext.GetCurrent().BorderDim, 144), 1f))
                 {
                     g.DrawLine(divider, bounds.X + 8, top - 3f, bounds.Right - 8, top - 3f);
@@ -146,7 +145,7 @@ namespace Charting
 
                 // The wide layout applies from 1100 px (WideLayoutWidth). Narrower panels get a
                 // one-line summary above the chart instead of the side panel.
-                bool wide = bounds.Width >= 1100f;
+                bool wide = bounds.Width >= WideLayoutWidth;
                 List<Trade> trades = LoadTrades(item, config);
                 RectangleF chartRect;
                 RectangleF toggle = RectangleF.Empty;
@@ -163,7 +162,7 @@ namespace Charting
                 }
                 else if (wide)
                 {
-                    RectangleF detail = new RectangleF(body.X, body.Y, 250f, body.Height);
+                    RectangleF detail = new RectangleF(body.X, body.Y, DetailPanelWidth, body.Height);
                     DrawDetailPanel(g, detail, item, config, nowTicks, trades);
                     using (Pen divider = new Pen(WithAlpha(ThemeContext.GetCurrent().BorderDim, 144), 1f))
                     {
@@ -291,7 +290,7 @@ namespace Charting
                 stale
                     ? Labels.hq() + Math.Round(ageSeconds).ToString() + Labels.an()
                     : Labels.G());
-            float minX = bounds.X + 220f;
+            float minX = bounds.X + LabelColumnWidth;
             float y = bounds.Y + 12f;
             float headlineWidth = g.MeasureString(headline, NormalFont).Width;
             // The headline must fit to the right of the 220 px label column. If it does not, the
@@ -403,7 +402,7 @@ namespace Charting
             DrawSection(g, bounds, ref y, bottom,
                 Labels.hW() + (!(config != null && !config.ShowLegend)
                     ? Labels.GL()
-                    : Labels.hw()) + (config != null ? config.PanelHeight : 70).ToString(Invariant) +
+                    : Labels.hw()) + (config != null ? config.PanelHeight : DefaultPanelHeight).ToString(Invariant) +
                 Labels.cE(), chosen.Item2);
             DrawSection(g, bounds, ref y, bottom, Labels.hX(), chosen.Item3);
             DrawSection(g, bounds, ref y, bottom, statsTitle, chosen.Item4);
@@ -458,7 +457,7 @@ namespace Charting
             {
                 // The badge is centred vertically on the line and floored to a whole pixel, and
                 // the text then starts 16 px in.
-                DrawBadge(g, x, (float)Math.Floor((double)(y + (lineHeight - 12f) / 2f)), row.badgeNumber);
+                DrawBadge(g, x, (float)Math.Floor((double)(y + (lineHeight - BadgeSize) / 2f)), row.badgeNumber);
                 x += 16f;
             }
 
@@ -828,7 +827,7 @@ namespace Charting
             {
                 using (SolidBrush fill = new SolidBrush(ThemeContext.GetCurrent().TextPrimary))
                 {
-                    g.FillEllipse(fill, x, y, 12f, 12f);
+                    g.FillEllipse(fill, x, y, BadgeSize, BadgeSize);
                 }
             }
             finally
@@ -840,7 +839,7 @@ namespace Charting
             SizeF size = g.MeasureString(text, BadgeFont);
             using (SolidBrush brush = new SolidBrush(ThemeContext.GetCurrent().SurfaceBottom))
             {
-                g.DrawString(text, BadgeFont, brush, x + (12f - size.Width) / 2f + 0.5f, y + (12f - size.Height) / 2f + 0.5f);
+                g.DrawString(text, BadgeFont, brush, x + (BadgeSize - size.Width) / 2f + 0.5f, y + (BadgeSize - size.Height) / 2f + 0.5f);
             }
         }
 
@@ -867,7 +866,7 @@ namespace Charting
                 return cached.trades;
 
             // One minute in DateTime ticks: 60 s × 10,000,000.
-            long minute = 600000000L;
+            long minute = TimeSpan.TicksPerMinute;
             SeriesSnapshot[] series = config.Series ?? new SeriesSnapshot[0];
             long[] firstTicks = new long[series.Length];
             long[] firstValues = new long[series.Length];
@@ -1053,7 +1052,7 @@ namespace Charting
             OverlayOptions overlay, int rightInset, List<Trade> trades)
         {
             bool compactAxis = false;
-            float sideWidth = !compactAxis ? 0f : wide ? 230f : 170f;
+            float sideWidth = !compactAxis ? 0f : wide ? SideAxisWidth : 170f;
             float axisWidth = compactAxis ? 0f : MeasureAxisWidth(g, config);
             float smallHeight = SmallFont.GetHeight(g);
             float boldHeight = BoldFont.GetHeight(g);
@@ -1080,7 +1079,7 @@ namespace Charting
             // If the plot is too small, nothing is drawn and no scale is returned.
             if (plotRect.Width < 120f || plotRect.Height < 30f)
                 return null;
-            long minute = 600000000L;
+            long minute = TimeSpan.TicksPerMinute;
             SeriesSnapshot[] series = config.Series ?? new SeriesSnapshot[0];
             // Session start is EndTicks floored to a whole minute, so 10 min 30 s becomes 10 min.
             // An EndTicks of 0 or less gives 0, which turns hasSeries off.
@@ -1142,7 +1141,7 @@ namespace Charting
             Color downColor = item != null ? ThemeContext.ApplyCurrentContrast(item.TextColor) : ThemeContext.GetCurrent().Hot;
             // Grid lines are at least 30 px apart, or 2.4 small-text lines if that is larger, so
             // axis labels stay clear of each other.
-            List<long> gridLines = BuildGridLines(minValue, maxValue, plotRect.Height, Math.Max(30f, 2.4f * smallHeight));
+            List<long> gridLines = BuildGridLines(minValue, maxValue, plotRect.Height, Math.Max(MinGridSpacing, 2.4f * smallHeight));
             using (Pen gridPen = new Pen(WithAlpha(ThemeContext.GetCurrent().BorderDim, 90), 1f))
             {
                 foreach (long level in gridLines)
@@ -1425,10 +1424,10 @@ namespace Charting
             if (config == null || ThemeContext.ApplyCurrentContrast(config.HighlightColor).IsEmpty)
                 return WithAlpha(config != null ? ThemeContext.ApplyCurrentContrast(config.NeutralColor) : Color.FromArgb(150, 170, 200), 165);
             Color highlight = ThemeContext.ApplyCurrentContrast(config.HighlightColor);
-            return highlight.A < 255 ? highlight : WithAlpha(highlight, 150);
+            return highlight.A < 255 ? highlight : WithAlpha(highlight, HighlightAlpha);
         }
 
-        private static Color GetMutedBarColor() => WithAlpha(ThemeContext.GetCurrent().TextSubtle, 84);
+        private static Color GetMutedBarColor() => WithAlpha(ThemeContext.GetCurrent().TextSubtle, MutedAlpha);
 
         /// <summary>
         /// Axis width comes from the widest price it may show: LastRunTicks and the larger bound of
@@ -1438,7 +1437,7 @@ namespace Charting
         private static float MeasureAxisWidth(Graphics g, IndicatorConfig config)
         {
             // Without a positive ScaleFactor, the minimum width of 74 px is used.
-            if (config == null || !(config.ScaleFactor > 0d)) return 74f;
+            if (config == null || !(config.ScaleFactor > 0d)) return MinLabelWidth;
             long widest = config.LastRunTicks != long.MinValue ? Math.Abs(config.LastRunTicks) : 0L;
             if (config.Alerts != null)
                 foreach (Bar alert in config.Alerts)
@@ -1450,9 +1449,9 @@ namespace Charting
                          Labels.IX(), Labels.IY(), Labels.Ix(), Labels.Iy(), Labels.IZ(), Labels.Iz(),
                          Labels.iA(), Labels.ia(), Labels.iB(), Labels.ib()
                      })
-                width = Math.Max(width, g.MeasureString(prefix + sample, SmallFont).Width + 12f + 2f);
+                width = Math.Max(width, g.MeasureString(prefix + sample, SmallFont).Width + BadgeSize + 2f);
             // Adds a 10 px margin and clamps to 74..124 px, so 90 px of text gives 100.
-            return Math.Max(74f, Math.Min(124f, (float)Math.Ceiling(width) + 10f));
+            return Math.Max(MinLabelWidth, Math.Min(124f, (float)Math.Ceiling(width) + 10f));
         }
 
         private static List<long> BuildGridLines(long minValue, long maxValue, float height, float spacing)
@@ -1488,7 +1487,7 @@ namespace Charting
             float pixelsPerBucket = 0f;
             intervalLabel = Labels.G();
             sessionCount = 0;
-            long minute = 600000000L;
+            long minute = TimeSpan.TicksPerMinute;
             // Bar length in minutes, at least 1.
             int barMinutes = Math.Max(1, config.HistoryLength);
             BarCacheEntry cache = barCache;
@@ -1634,7 +1633,7 @@ namespace Charting
                         float alertRight = Math.Min(candleRight - 1f, originX + (float)((double)(alert.EndTicks - originTime) / (double)bucketTicks) * pixelsPerBucket);
                         if (alertRight - alertLeft >= 2f)
                         {
-                            using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, 16)))
+                            using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, ShadeAlpha)))
                             {
                                 g.FillRectangle(shade, (float)(int)alertLeft, area.Y, (float)(int)(alertRight - alertLeft), area.Height);
                             }
@@ -1653,12 +1652,12 @@ namespace Charting
                                 Color zone = GetZoneColor(config);
                                 int zoneLeft = (int)alertLeft;
                                 int zoneRight = (int)alertRight;
-                                using (SolidBrush zoneFill = new SolidBrush(WithAlpha(zone, 40)))
+                                using (SolidBrush zoneFill = new SolidBrush(WithAlpha(zone, ZoneFillAlpha)))
                                 {
                                     g.FillRectangle(zoneFill, zoneLeft, top, zoneRight - zoneLeft, bottom - top);
                                 }
 
-                                using (Pen zonePen = new Pen(WithAlpha(zone, 125), 1f))
+                                using (Pen zonePen = new Pen(WithAlpha(zone, ZoneLineAlpha), 1f))
                                 {
                                     // Edge lines are drawn only where the real edge is in view.
                                     if (high <= maxValue) g.DrawLine(zonePen, zoneLeft, top, zoneRight - 1, top);
@@ -1843,7 +1842,7 @@ namespace Charting
             Func<double, float> valueToY, Color upColor, Color downColor, out int bucketMinutes, out RectangleF plotArea, out long rangeEnd, out double lastAverage)
         {
             lastAverage = double.NaN;
-            long minute = 600000000L;
+            long minute = TimeSpan.TicksPerMinute;
             SeriesSnapshot[] series = config.Series;
             // At least one snapshot is required. The caller only draws the timeline when hasSeries
             // is true, which implies a non-empty series.
@@ -1933,7 +1932,7 @@ namespace Charting
                         mapTime(Math.Min(config.HorizonTicks > 0L ? config.HorizonTicks : endTicks, endTicks)));
                     if (shadeRight - shadeLeft >= 2f)
                     {
-                        using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, 16)))
+                        using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, ShadeAlpha)))
                         {
                             g.FillRectangle(shade, (float)(int)shadeLeft, area.Y, (float)(int)(shadeRight - shadeLeft), area.Height);
                         }
@@ -2291,7 +2290,7 @@ namespace Charting
                 // A badge pushes the text 14 px to the right.
                 if (label.Badge > 0)
                 {
-                    DrawBadge(g, axis.X + 3f, (float)Math.Floor((double)(entry.Item1 + (rowHeight - 12f) / 2f)), label.Badge);
+                    DrawBadge(g, axis.X + 3f, (float)Math.Floor((double)(entry.Item1 + (rowHeight - BadgeSize) / 2f)), label.Badge);
                     x += 14f;
                 }
 
@@ -2327,7 +2326,7 @@ namespace Charting
             // Each item is (drop priority, kind, text). The kind picks the swatch and is also the
             // key used to remove items.
             List<(int, int, string)> items = new List<(int, int, string)>();
-            items.Add((0, 0, Labels.iJ() + (config != null ? config.PanelHeight : 70).ToString(Invariant) + Labels.ij() +
+            items.Add((0, 0, Labels.iJ() + (config != null ? config.PanelHeight : DefaultPanelHeight).ToString(Invariant) + Labels.ij() +
                              (!(config != null && !config.ShowLegend) ? Labels.ig() : Labels.iH()) + Labels.iK()));
             items.Add((1, 1, !(config != null && !config.ShowLegend) ? Labels.iL() : Labels.ik()));
             items.Add((0, 2, Labels.bM()));

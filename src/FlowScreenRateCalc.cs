@@ -40,9 +40,8 @@ namespace Charting {
         }
 
         public static long FloorToBucket(long ticks, int minutes) {
-            // 600,000,000 ticks make one minute. Minutes are clamped to at least 1 so size is
-            // never zero.
-            long size = System.Math.Max(1, minutes) * 600000000L;
+            // Minutes are clamped to at least 1 so size is never zero.
+            long size = System.Math.Max(1, minutes) * System.TimeSpan.TicksPerMinute;
             // Adding size before the second modulo keeps the remainder non-negative, so negative
             // ticks floor downward rather than toward zero. With 15 minutes, size is 9,000,000,000
             // ticks.
@@ -55,7 +54,7 @@ namespace Charting {
             // A NaN scale also fails this test, since comparisons with NaN are false. The array is
             // then returned as all zeros, not NaN.
             if (count == 0 || !(scale > 0)) return result;
-            long maxGap = System.Math.Max(1, minutes) * 600000000L;
+            long maxGap = System.Math.Max(1, minutes) * System.TimeSpan.TicksPerMinute;
             for (int i = 0; i < count; i++) {
                 Sample current = samples[i];
                 double range = System.Math.Max(0.0, current.High - current.Low);
@@ -74,7 +73,7 @@ namespace Charting {
             if (!(scale > 0)) return double.NaN;
             double range = System.Math.Max(0.0, current.High - current.Low);
             int count = samples != null ? samples.Count : 0;
-            if (count > 0 && (current.Ticks - samples[count - 1].Ticks) <= System.Math.Max(1, minutes) * 600000000L) {
+            if (count > 0 && (current.Ticks - samples[count - 1].Ticks) <= System.Math.Max(1, minutes) * System.TimeSpan.TicksPerMinute) {
                 double previousClose = samples[count - 1].Close;
                 range = System.Math.Max(range, System.Math.Max(System.Math.Abs(current.High - previousClose), System.Math.Abs(current.Low - previousClose)));
             }
@@ -246,8 +245,8 @@ namespace Charting {
                 return result;
             }
 
-            // 864,000,000,000 ticks make one day. lookbackDays is clamped to at least 1.
-            long sinceTicks = endTicks - System.Math.Max(1, lookbackDays) * 864000000000L;
+            // lookbackDays is clamped to at least 1.
+            long sinceTicks = endTicks - System.Math.Max(1, lookbackDays) * System.TimeSpan.TicksPerDay;
             ComputeBucketStatistics(samples, ranges, minutes, timeZone, sinceTicks, out double[] valueMedians, out double[] weightMedians, out double[] ratioMedians, out int usedCount);
             // This is a median, and it needs at least MinimumSamples values inside the lookback,
             // or it is NaN.

@@ -45,10 +45,10 @@ namespace Charting
         public static void ComputeStepBounds(double unit, double range, out long spanTicks, out long nearTicks)
         {
             bool unitValid = unit > 0d && !double.IsNaN(unit) && !double.IsInfinity(unit);
-            nearTicks = unitValid ? (long)Math.Max(1d, Math.Round(0.45 * unit, MidpointRounding.AwayFromZero)) : 3L;
-            long wideTicks = unitValid ? (long)Math.Max(1d, Math.Round(5.5 * unit, MidpointRounding.AwayFromZero)) : 40L;
+            nearTicks = unitValid ? (long)Math.Max(1d, Math.Round(NarrowFactor * unit, MidpointRounding.AwayFromZero)) : 3L;
+            long wideTicks = unitValid ? (long)Math.Max(1d, Math.Round(WideFactor * unit, MidpointRounding.AwayFromZero)) : 40L;
             bool rangeValid = range > 0d && !double.IsNaN(range) && !double.IsInfinity(range);
-            spanTicks = Math.Max(wideTicks, rangeValid ? (long)Math.Round(6d * range) : 2L * wideTicks);
+            spanTicks = Math.Max(wideTicks, rangeValid ? (long)Math.Round(SpanFactor * range) : 2L * wideTicks);
         }
 
         /// <summary>
