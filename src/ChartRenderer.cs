@@ -861,8 +861,8 @@ namespace Charting
             // A cache hit needs the same config and options objects plus an equal rate and mean.
             // Double.Equals counts NaN as equal to NaN where == would not, so a NaN rate or mean
             // still matches a cached NaN.
-            if (cached != null && ReferenceEquals(cached.security, config) && cached.lastPrice.Equals(rate) &&
-                cached.secondaryValue.Equals(mean) && ReferenceEquals(cached.flags, options))
+            if (cached != null && ReferenceEquals(cached.config, config) && cached.rate.Equals(rate) &&
+                cached.mean.Equals(mean) && ReferenceEquals(cached.options, options))
                 return cached.trades;
 
             // One minute in DateTime ticks: 60 s × 10,000,000.
@@ -889,7 +889,7 @@ namespace Charting
             long now = config.StartTicks > 0L ? config.StartTicks : DateTime.UtcNow.Ticks;
             LevelPlanner.PlannerSettings planner = new LevelPlanner.PlannerSettings
             {
-                ReferenceTime = config.LastRunTicks,
+                ReferencePrice = config.LastRunTicks,
                 CurrentTicks = now,
                 OpenLevelPrice = config.PeakTicks,
                 LabelStyle = config.DecimalPlaces
@@ -993,11 +993,11 @@ namespace Charting
             // the volatile field to a local before using it.
             tradeCache = new TradeCacheEntry
             {
-                security = config,
-                lastPrice = rate,
-                secondaryValue = mean,
+                config = config,
+                rate = rate,
+                mean = mean,
                 trades = levels,
-                flags = options
+                options = options
             };
             return levels;
         }
@@ -1493,7 +1493,7 @@ namespace Charting
             BarCacheEntry cache = barCache;
             // There is one cached entry, rebuilt when the config object, sessionStart or
             // excludeCurrent changes.
-            if (!(cache != null && ReferenceEquals(cache.security, config) && cache.lastTime == sessionStart) || cache.forward != excludeCurrent)
+            if (!(cache != null && ReferenceEquals(cache.config, config) && cache.sessionStart == sessionStart) || cache.excludeCurrent != excludeCurrent)
             {
                 long startTicks = ChartData.FindStart(config.Markers, sessionStart, config.SampleTicks, barMinutes);
                 List<Marker> bars = new List<Marker>();
@@ -1514,12 +1514,12 @@ namespace Charting
                     vwaps.Add(ChartData.ComputeVwap(bars, first, end));
                 cache = new BarCacheEntry
                 {
-                    security = config,
-                    lastTime = sessionStart,
-                    forward = excludeCurrent,
+                    config = config,
+                    sessionStart = sessionStart,
+                    excludeCurrent = excludeCurrent,
                     points = bars,
                     ranges = ranges,
-                    smoothed = vwaps
+                    vwaps = vwaps
                 };
                 barCache = cache;
             }
@@ -1716,10 +1716,10 @@ namespace Charting
                     }
 
                     if (columnBars.Count > 0) DrawCandles(g, columnBars, mapX, pixelsPerBucket, valueToY, upColor, downColor);
-                    if (columnBars.Count > 0 && cache.smoothed != null && column < cache.smoothed.Count && ChartOptions.Default.ShowPriceLabels)
+                    if (columnBars.Count > 0 && cache.vwaps != null && column < cache.vwaps.Count && ChartOptions.Default.ShowPriceLabels)
                     {
                         int firstIndex = cache.ranges[column].Item1;
-                        double[] vwap = cache.smoothed[column];
+                        double[] vwap = cache.vwaps[column];
                         List<PointF> points = new List<PointF>(vwap.Length);
                         // VWAP points sit at the middle of their source bar. Index i counts from
                         // the range's first bar.
@@ -1864,7 +1864,7 @@ namespace Charting
             LineCacheEntry cache = lineCache;
             // Rebuilt when the config, bucket size or sessionStart changes. Otherwise the
             // resampled candles and the average are reused.
-            if (!(cache != null && ReferenceEquals(cache.security, config) && cache.scaleKey == bucketMinutes) || cache.startTime != sessionStart)
+            if (!(cache != null && ReferenceEquals(cache.config, config) && cache.bucketMinutes == bucketMinutes) || cache.sessionStart != sessionStart)
             {
                 List<Marker> bars = new List<Marker>(series.Length);
                 foreach (SeriesSnapshot snapshot in series)
@@ -1908,9 +1908,9 @@ namespace Charting
 
                 cache = new LineCacheEntry
                 {
-                    security = config,
-                    scaleKey = bucketMinutes,
-                    startTime = sessionStart,
+                    config = config,
+                    bucketMinutes = bucketMinutes,
+                    sessionStart = sessionStart,
                     points = ChartData.Resample(bars, 0, bars.Count, bucketMinutes * minute),
                     times = times.ToArray(),
                     values = values.ToArray()
@@ -2657,23 +2657,23 @@ namespace Charting
 
         private sealed class TradeCacheEntry
         {
-            public IndicatorConfig security;
-            public double lastPrice;
-            public double secondaryValue;
+            public IndicatorConfig config;
+            public double rate;
+            public double mean;
             public List<Trade> trades;
-            public ChartOptions flags;
+            public ChartOptions options;
         }
 
         private sealed class BarCacheEntry
         {
-            public IndicatorConfig security;
-            public long lastTime;
-            public bool forward;
+            public IndicatorConfig config;
+            public long sessionStart;
+            public bool excludeCurrent;
             public List<Marker> points;
             public List<(int, int)> ranges;
             public List<List<Marker>> buckets;
             public int maxPerRow;
-            public List<double[]> smoothed;
+            public List<double[]> vwaps;
             /// <summary>
             /// -1 never equals a bucket size, so the first use of a new entry always resamples.
             /// </summary>
@@ -2682,9 +2682,9 @@ namespace Charting
 
         private sealed class LineCacheEntry
         {
-            public IndicatorConfig security;
-            public int scaleKey;
-            public long startTime;
+            public IndicatorConfig config;
+            public int bucketMinutes;
+            public long sessionStart;
             public List<Marker> points;
             public long[] times;
             public double[] values;

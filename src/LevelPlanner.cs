@@ -226,15 +226,15 @@ namespace Charting
         }
 
         /// <summary>
-        /// Picks at most MaxLevels clustered levels around ReferenceTime and numbers them from 1,
-        /// highest price first. Returns an empty list when settings is null, ReferenceTime is unset
-        /// or no candidate survives.
+        /// Picks at most MaxLevels clustered levels around ReferencePrice and numbers them from 1,
+        /// highest price first. Returns an empty list when settings is null, ReferencePrice is
+        /// unset or no candidate survives.
         /// </summary>
         public static List<Trade> BuildLevels(PlannerSettings settings)
         {
             PlannerSettings cfg = settings;
             List<Trade> levels = new List<Trade>();
-            if (cfg == null || cfg.ReferenceTime == UnsetTicks) return levels;
+            if (cfg == null || cfg.ReferencePrice == UnsetTicks) return levels;
 
             List<System.ValueTuple<long, int, int>> candidates =
                 new List<System.ValueTuple<long, int, int>>();
@@ -242,9 +242,9 @@ namespace Charting
             Action<long, int, int> addCandidate = delegate(long price, int kind, int priority)
             {
                 if (price == UnsetTicks) return;
-                // Drops candidates farther than MergeTolerance (at least 1) from ReferenceTime.
+                // Drops candidates farther than MergeTolerance (at least 1) from ReferencePrice.
                 // Priority 0 is best and decides which candidate anchors a cluster.
-                if (Math.Abs(price - cfg.ReferenceTime) > Math.Max(1L, cfg.MergeTolerance)) return;
+                if (Math.Abs(price - cfg.ReferencePrice) > Math.Max(1L, cfg.MergeTolerance)) return;
                 candidates.Add(new System.ValueTuple<long, int, int>(price, kind, priority));
             };
 
@@ -339,15 +339,15 @@ namespace Charting
             {
                 return clusters[i].Item2 == KindPrevHigh || clusters[i].Item2 == KindPrevLow;
             };
-            Func<int, bool> isPrimaryAbove = delegate(int i) { return isPrimary(i) && clusters[i].Item1 > cfg.ReferenceTime; };
-            Func<int, bool> isPrimaryBelow = delegate(int i) { return isPrimary(i) && clusters[i].Item1 <= cfg.ReferenceTime; };
+            Func<int, bool> isPrimaryAbove = delegate(int i) { return isPrimary(i) && clusters[i].Item1 > cfg.ReferencePrice; };
+            Func<int, bool> isPrimaryBelow = delegate(int i) { return isPrimary(i) && clusters[i].Item1 <= cfg.ReferencePrice; };
             Func<int, bool> isOpen = delegate(int i) { return clusters[i].Item2 == KindOpen; };
             Func<int, bool> isSession = delegate(int i)
             {
                 return clusters[i].Item2 == KindSessionHigh || clusters[i].Item2 == KindSessionLow;
             };
-            Func<int, bool> isAbove = delegate(int i) { return clusters[i].Item1 > cfg.ReferenceTime; };
-            Func<int, bool> isAtOrBelow = delegate(int i) { return clusters[i].Item1 <= cfg.ReferenceTime; };
+            Func<int, bool> isAbove = delegate(int i) { return clusters[i].Item1 > cfg.ReferencePrice; };
+            Func<int, bool> isAtOrBelow = delegate(int i) { return clusters[i].Item1 <= cfg.ReferencePrice; };
             Comparison<int> byPriceDescending = delegate(int left, int right)
             {
                 System.ValueTuple<long, int, List<int>> other = clusters[right];
@@ -363,7 +363,7 @@ namespace Charting
                 for (int i = 0; i < clusters.Count; i++)
                 {
                     if (selected.Contains(i) || !filter(i)) continue;
-                    long distance = Math.Abs(clusters[i].Item1 - cfg.ReferenceTime);
+                    long distance = Math.Abs(clusters[i].Item1 - cfg.ReferencePrice);
                     if (distance < bestDistance)
                     {
                         bestDistance = distance;
@@ -385,8 +385,8 @@ namespace Charting
             int session = pickBest(isSession);
             if (session >= 0 && selected.Count < maxLevels) selected.Add(session);
 
-            // Fills the rest from whichever side of ReferenceTime has fewer picks. On a tie the
-            // nearer cluster wins, and equal distances favour above. Clusters at ReferenceTime
+            // Fills the rest from whichever side of ReferencePrice has fewer picks. On a tie the
+            // nearer cluster wins, and equal distances favour above. Clusters at ReferencePrice
             // count as below.
             while (selected.Count < maxLevels)
             {
@@ -394,7 +394,7 @@ namespace Charting
                 int belowCount = 0;
                 foreach (int index in selected)
                 {
-                    if (clusters[index].Item1 > cfg.ReferenceTime) aboveCount++;
+                    if (clusters[index].Item1 > cfg.ReferencePrice) aboveCount++;
                     else belowCount++;
                 }
 
@@ -410,7 +410,7 @@ namespace Charting
                 else if (belowCount < aboveCount)
                     next = below;
                 else
-                    next = Math.Abs(clusters[above].Item1 - cfg.ReferenceTime) <= Math.Abs(clusters[below].Item1 - cfg.ReferenceTime)
+                    next = Math.Abs(clusters[above].Item1 - cfg.ReferencePrice) <= Math.Abs(clusters[below].Item1 - cfg.ReferencePrice)
                         ? above
                         : below;
                 // Both sides are exhausted.
@@ -453,7 +453,7 @@ namespace Charting
         /// </summary>
         public sealed class PlannerSettings
         {
-            public long ReferenceTime = UnsetTicks;
+            public long ReferencePrice = UnsetTicks;
             public long PrevHighPrice = UnsetTicks;
             public long PrevLowPrice = UnsetTicks;
             public long SessionHighPrice = UnsetTicks;

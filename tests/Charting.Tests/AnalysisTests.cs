@@ -47,7 +47,7 @@ namespace Charting.Tests
         {
             LevelPlanner.PlannerSettings settings = new LevelPlanner.PlannerSettings
             {
-                ReferenceTime = 100, PrevHighPrice = 110, PrevLowPrice = 90, SessionHighPrice = 111, SessionLowPrice = 95,
+                ReferencePrice = 100, PrevHighPrice = 110, PrevLowPrice = 90, SessionHighPrice = 111, SessionLowPrice = 95,
                 OpenLevelPrice = 100, OpenPrice = 1, ClosePrice = 2, RangeHighPrice = 130, RangeLowPrice = 200, MaxLevels = 4
             };
 
