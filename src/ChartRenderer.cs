@@ -457,7 +457,7 @@ namespace Charting
             {
                 // The badge is centred vertically on the line and floored to a whole pixel, and
                 // the text then starts 16 px in.
-                DrawBadge(g, x, (float)Math.Floor((double)(y + (lineHeight - BadgeSize) / 2f)), row.badgeNumber);
+                DrawBadge(g, x, (float)Math.Floor(y + (lineHeight - BadgeSize) / 2f), row.badgeNumber);
                 x += 16f;
             }
 
@@ -1148,7 +1148,7 @@ namespace Charting
                 {
                     // The line is rounded to a whole pixel row so 1 px lines stay sharp while
                     // antialiasing is off.
-                    float y = (float)Math.Floor((double)(ValueToY(level) + 0.5f));
+                    float y = (float)Math.Floor(ValueToY(level) + 0.5f);
                     g.DrawLine(gridPen, plotRect.X, y, plotRect.Right, y);
                 }
             }
@@ -1341,7 +1341,7 @@ namespace Charting
                 // minutes is 2, so 30 minute ticks (60 px apart) are too close and 60 minute ticks
                 // (120 px) are used.
                 double pixelsPerMinute = timelineRect.Width /
-                                         Math.Max(1d, (double)(timelineEnd - sessionStart) / (double)minute);
+                                         Math.Max(1d, (double)(timelineEnd - sessionStart) / minute);
                 int tickMinutes = 360;
                 // Picks the smallest interval whose ticks are at least 70 px apart, or 360 minutes
                 // if none is.
@@ -1575,7 +1575,7 @@ namespace Charting
                 maxBars = Math.Max(maxBars, end - first);
             // Candidate bucket sizes are 1, 2, 4 and 8 bars.
             int[] steps = { barMinutes, 2 * barMinutes, 4 * barMinutes, 8 * barMinutes };
-            int bucketMinutes = ChartData.PickStep((double)maxBars * (double)barMinutes, candleWidth, 5f, steps);
+            int bucketMinutes = ChartData.PickStep((double)maxBars * barMinutes, candleWidth, 5f, steps);
             // Resampling is redone only when the bucket size changes, and the buckets are stored
             // on the cache entry.
             if (cache.lastBucket != bucketMinutes || cache.buckets == null)
@@ -1609,8 +1609,8 @@ namespace Charting
                     for (int column = 1; column < count; column++)
                     {
                         // Dividers are floored to whole pixels to stay sharp.
-                        int x = (int)Math.Floor((double)(area.X + column * columnWidth));
-                        g.DrawLine(divider, (float)x, area.Y, (float)x, area.Bottom);
+                        int x = (int)Math.Floor(area.X + column * columnWidth);
+                        g.DrawLine(divider, x, area.Y, x, area.Bottom);
                     }
                 }
 
@@ -1623,19 +1623,19 @@ namespace Charting
                     long originTime = columnBars.Count > 0 ? columnBars[0].Ticks : 0L;
                     float originX = left + 3f;
                     // A bucket maps to its slot centre: the origin is 3 px in, plus half a slot.
-                    Func<long, float> mapX = time => originX + ((float)(time - originTime) / (float)bucketTicks + .5f) * pixelsPerBucket;
+                    Func<long, float> mapX = time => originX + ((float)(time - originTime) / bucketTicks + .5f) * pixelsPerBucket;
                     if (alertIndex[column] >= 0 && columnBars.Count > 0)
                     {
                         Bar alert = config.Alerts[alertIndex[column]];
                         // Shade bounds are clamped to the column's left edge and the candle area's
                         // right edge. Under 2 px, nothing is shaded or zoned.
-                        float alertLeft = Math.Max(left + 1f, originX + (float)((double)(alert.StartTicks - originTime) / (double)bucketTicks) * pixelsPerBucket);
-                        float alertRight = Math.Min(candleRight - 1f, originX + (float)((double)(alert.EndTicks - originTime) / (double)bucketTicks) * pixelsPerBucket);
+                        float alertLeft = Math.Max(left + 1f, originX + (float)((double)(alert.StartTicks - originTime) / bucketTicks) * pixelsPerBucket);
+                        float alertRight = Math.Min(candleRight - 1f, originX + (float)((double)(alert.EndTicks - originTime) / bucketTicks) * pixelsPerBucket);
                         if (alertRight - alertLeft >= 2f)
                         {
                             using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, ShadeAlpha)))
                             {
-                                g.FillRectangle(shade, (float)(int)alertLeft, area.Y, (float)(int)(alertRight - alertLeft), area.Height);
+                                g.FillRectangle(shade, (int)alertLeft, area.Y, (int)(alertRight - alertLeft), area.Height);
                             }
                         }
 
@@ -1645,8 +1645,8 @@ namespace Charting
                         {
                             // Zone edges are clamped to the visible range, widened by half a value
                             // to cover full bands, and rounded to pixels.
-                            int top = (int)Math.Floor((double)(valueToY(Math.Min(maxValue, high) + 0.5) + 0.5f));
-                            int bottom = (int)Math.Floor((double)(valueToY(Math.Max(minValue, low) - 0.5) + 0.5f));
+                            int top = (int)Math.Floor(valueToY(Math.Min(maxValue, high) + 0.5) + 0.5f);
+                            int bottom = (int)Math.Floor(valueToY(Math.Max(minValue, low) - 0.5) + 0.5f);
                             if (bottom > top)
                             {
                                 Color zone = GetZoneColor(config);
@@ -1672,8 +1672,8 @@ namespace Charting
                                 {
                                     using (Pen extendPen = new Pen(WithAlpha(zone, 70), 1f) { DashStyle = DashStyle.Dot })
                                     {
-                                        if (high <= maxValue) g.DrawLine(extendPen, (float)zoneRight, (float)top, extendTo, (float)top);
-                                        if (low >= minValue) g.DrawLine(extendPen, (float)zoneRight, (float)(bottom - 1), extendTo, (float)(bottom - 1));
+                                        if (high <= maxValue) g.DrawLine(extendPen, zoneRight, top, extendTo, top);
+                                        if (low >= minValue) g.DrawLine(extendPen, zoneRight, bottom - 1, extendTo, bottom - 1);
                                     }
                                 }
                             }
@@ -1688,7 +1688,7 @@ namespace Charting
                             foreach (long level in new[] { Math.Max(nextAlert.FirstBound, nextAlert.SecondBound), Math.Min(nextAlert.FirstBound, nextAlert.SecondBound) })
                                 if (level >= minValue && level <= maxValue)
                                 {
-                                    float y = (float)Math.Floor((double)(valueToY((double)level) + 0.5f));
+                                    float y = (float)Math.Floor(valueToY(level) + 0.5f);
                                     g.DrawLine(levelPen, left + 2f, y, right - 2f, y);
                                 }
                         }
@@ -1707,7 +1707,7 @@ namespace Charting
                         {
                             using (Pen separator = new Pen(WithAlpha(ThemeContext.GetCurrent().BorderDim, 90), 1f))
                             {
-                                g.DrawLine(separator, (float)(int)candleRight, area.Y, (float)(int)candleRight, area.Bottom);
+                                g.DrawLine(separator, (int)candleRight, area.Y, (int)candleRight, area.Bottom);
                             }
                         }
 
@@ -1727,7 +1727,7 @@ namespace Charting
                         for (int i = 0; i < vwap.Length; i++)
                         {
                             if (double.IsNaN(vwap[i])) continue;
-                            float x = originX + (float)((double)(cache.points[firstIndex + i].Ticks + halfBar - originTime) / (double)bucketTicks) * pixelsPerBucket;
+                            float x = originX + (float)((double)(cache.points[firstIndex + i].Ticks + halfBar - originTime) / bucketTicks) * pixelsPerBucket;
                             // Stops at the first point past the candle area, so the line never
                             // enters the profile.
                             if (x > candleRight - 1f) break;
@@ -1857,10 +1857,10 @@ namespace Charting
             float profileWidth = showProfile ? Math.Max(64f, Math.Min(110f, area.Width * 0.16f)) : 0f;
             RectangleF plot = RectangleF.FromLTRB(area.X + 2f, area.Y, area.Right - (showProfile ? profileWidth + 8f : 2f), area.Bottom);
             plotArea = plot;
-            bucketMinutes = ChartData.PickStep((double)(endTicks - sessionStart) / (double)minute, plot.Width, 5f, IntervalSteps);
+            bucketMinutes = ChartData.PickStep((double)(endTicks - sessionStart) / minute, plot.Width, 5f, IntervalSteps);
             // The map is linear over sessionStart..endTicks. Times outside that range map beyond
             // the plot and are cut by the clip below.
-            Func<long, float> mapTime = time => plot.X + (float)((double)(time - sessionStart) / (double)(endTicks - sessionStart)) * plot.Width;
+            Func<long, float> mapTime = time => plot.X + (float)((double)(time - sessionStart) / (endTicks - sessionStart)) * plot.Width;
             LineCacheEntry cache = lineCache;
             // Rebuilt when the config, bucket size or sessionStart changes. Otherwise the
             // resampled candles and the average are reused.
@@ -1934,7 +1934,7 @@ namespace Charting
                     {
                         using (SolidBrush shade = new SolidBrush(WithAlpha(ThemeContext.GetCurrent().TextSecondary, ShadeAlpha)))
                         {
-                            g.FillRectangle(shade, (float)(int)shadeLeft, area.Y, (float)(int)(shadeRight - shadeLeft), area.Height);
+                            g.FillRectangle(shade, (int)shadeLeft, area.Y, (int)(shadeRight - shadeLeft), area.Height);
                         }
                     }
                 }
@@ -1943,13 +1943,13 @@ namespace Charting
                 // inside the time range.
                 if (config.ReferenceTicks > sessionStart && config.ReferenceTicks < endTicks)
                 {
-                    int x = (int)Math.Floor((double)(mapTime(config.ReferenceTicks) + .5f));
+                    int x = (int)Math.Floor(mapTime(config.ReferenceTicks) + .5f);
                     using (Pen referencePen = new Pen(WithAlpha(ThemeContext.GetCurrent().TextMuted, 130), 1f)
                            {
                                DashStyle = DashStyle.Dot
                            })
                     {
-                        g.DrawLine(referencePen, (float)x, area.Y, (float)x, area.Bottom);
+                        g.DrawLine(referencePen, x, area.Y, x, area.Bottom);
                     }
 
                     DrawText(g, Labels.id(), SmallFont, ThemeContext.GetCurrent().TextMuted, x + 3f, area.Bottom - SmallFont.GetHeight(g) - 1f);
@@ -1960,7 +1960,7 @@ namespace Charting
                 Func<long, float> centerX = time => mapTime(time + bucketOffset / 2L);
                 // The slot width is the bucket's share of the span. A 5 minute bucket over 300
                 // minutes on 600 px gives 10 px.
-                float candleWidth = plot.Width * (float)((double)bucketOffset / (double)(endTicks - sessionStart));
+                float candleWidth = plot.Width * (float)((double)bucketOffset / (endTicks - sessionStart));
                 DrawCandles(g, cache.points, centerX, candleWidth, valueToY, upColor, downColor);
                 if (cache.values != null && cache.values.Length >= 2 && ChartOptions.Default.ShowPriceLabels)
                 {
@@ -2038,9 +2038,9 @@ namespace Charting
             {
                 foreach (Marker bar in bars)
                 {
-                    int x = (int)Math.Floor((double)(timeToX(bar.Ticks) + 0.5f));
-                    int high = (int)Math.Floor((double)(valueToY((double)bar.High) + 0.5f));
-                    int low = (int)Math.Floor((double)(valueToY((double)bar.Low) + 0.5f));
+                    int x = (int)Math.Floor(timeToX(bar.Ticks) + 0.5f);
+                    int high = (int)Math.Floor(valueToY(bar.High) + 0.5f);
+                    int low = (int)Math.Floor(valueToY(bar.Low) + 0.5f);
                     // A body under 3 px is drawn as one coloured high-low line instead of a wick
                     // plus a body. Slots below about 3.2 px give a body of 0 or 1.
                     if (bodyWidth < 3)
@@ -2048,8 +2048,8 @@ namespace Charting
                     else
                     {
                         g.DrawLine(wickPen, x, high, x, Math.Max(high + 1, low));
-                        int open = (int)Math.Floor((double)(valueToY((double)bar.Open) + 0.5f));
-                        int close = (int)Math.Floor((double)(valueToY((double)bar.Close) + 0.5f));
+                        int open = (int)Math.Floor(valueToY(bar.Open) + 0.5f);
+                        int close = (int)Math.Floor(valueToY(bar.Close) + 0.5f);
                         int top = Math.Min(open, close);
                         // The body is at least one pixel tall, so a bar whose open and close fall
                         // on the same row still shows.
@@ -2290,12 +2290,12 @@ namespace Charting
                 // A badge pushes the text 14 px to the right.
                 if (label.Badge > 0)
                 {
-                    DrawBadge(g, axis.X + 3f, (float)Math.Floor((double)(entry.Item1 + (rowHeight - BadgeSize) / 2f)), label.Badge);
+                    DrawBadge(g, axis.X + 3f, (float)Math.Floor(entry.Item1 + (rowHeight - BadgeSize) / 2f), label.Badge);
                     x += 14f;
                 }
 
                 string text = Ellipsize(g, label.Text, font, axis.Right - x - 2f);
-                float tickY = (float)Math.Floor((double)(valueToY(label.Price) + 0.5f));
+                float tickY = (float)Math.Floor(valueToY(label.Price) + 0.5f);
                 using (Pen tickPen = new Pen(WithAlpha(textColor, 200), 1f))
                 {
                     // A 4 px tick left of the axis marks the label's true price, because layout
@@ -2349,7 +2349,7 @@ namespace Charting
             }
 
             float lineHeight = SmallFont.GetHeight(g);
-            float midY = (float)Math.Floor((double)(y + lineHeight / 2f));
+            float midY = (float)Math.Floor(y + lineHeight / 2f);
             foreach ((int, int, string) entry in items)
             {
                 switch (entry.Item2)
@@ -2414,7 +2414,7 @@ namespace Charting
 
                         break;
                     case 8:
-                        DrawBadge(g, x + 1f, (float)Math.Floor((double)(midY - 6f)), 1);
+                        DrawBadge(g, x + 1f, (float)Math.Floor(midY - 6f), 1);
                         break;
                 }
 
