@@ -427,7 +427,7 @@ namespace Charting
             float lineHeight = NormalFont.GetHeight(g);
             // A section is skipped entirely when its title and one row would not fit.
             if (bottom - y < HeaderFont.GetHeight(g) + 10f + lineHeight) return;
-            y = y + (DrawSectionTitle(g, title, bounds, y + 3f, true) + 3f);
+            y += DrawSectionTitle(g, title, bounds, y + 3f, true) + 3f;
             foreach (TextRow row in rows)
             {
                 // Rows stop at the first one that would pass bottom; y is left where drawing
@@ -448,7 +448,7 @@ namespace Charting
             {
                 float lineX = bounds.X + Math.Max(0f, row.indent);
                 DrawText(g, Ellipsize(g, row.valueText ?? Labels.G(), SmallFont, right - lineX), SmallFont, row.textColor, lineX, y);
-                y = y + (SmallFont.GetHeight(g) + 1f);
+                y += SmallFont.GetHeight(g) + 1f;
                 return;
             }
 
@@ -495,7 +495,7 @@ namespace Charting
 
             // Every row that is not full-width advances one normal line plus 1 px, as MeasureRows
             // expects.
-            y = y + (lineHeight + 1f);
+            y += lineHeight + 1f;
         }
 
         /// <summary>

@@ -350,8 +350,7 @@ namespace Charting
             Func<int, bool> isAtOrBelow = delegate(int i) { return clusters[i].Item1 <= cfg.ReferencePrice; };
             Comparison<int> byPriceDescending = delegate(int left, int right)
             {
-                System.ValueTuple<long, int, List<int>> other = clusters[right];
-                return other.Item1.CompareTo(clusters[left].Item1);
+                return clusters[right].Item1.CompareTo(clusters[left].Item1);
             };
 
             // Returns the nearest unselected cluster that passes filter. Equal distances keep the

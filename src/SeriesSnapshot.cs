@@ -75,7 +75,7 @@ namespace Charting
         /// </summary>
         public long PriceToIndex(float y)
         {
-            long index = MinIndex + (long)Math.Round((TopPrice - y) / this.PixelHeight * BarsPerUnit - 0.5);
+            long index = MinIndex + (long)Math.Round((TopPrice - y) / PixelHeight * BarsPerUnit - 0.5);
             return Math.Max(MinIndex, Math.Min(MaxIndex, index));
         }
 

@@ -69,8 +69,7 @@ namespace Charting
 
         public static bool FindLargestGap(IList<KeyValuePair<TimeSpan, TimeSpan>> sessions, out TimeSpan dayStart)
         {
-            TimeSpan activeLength;
-            return FindLargestGap(sessions, out dayStart, out activeLength);
+            return FindLargestGap(sessions, out dayStart, out _);
         }
 
         /// <summary>
