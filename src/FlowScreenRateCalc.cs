@@ -247,7 +247,7 @@ namespace Charting {
 
             // lookbackDays is clamped to at least 1.
             long sinceTicks = endTicks - System.Math.Max(1, lookbackDays) * System.TimeSpan.TicksPerDay;
-            ComputeBucketStatistics(samples, ranges, minutes, timeZone, sinceTicks, out double[] valueMedians, out double[] weightMedians, out double[] ratioMedians, out int usedCount);
+            ComputeBucketStatistics(samples, ranges, minutes, timeZone, sinceTicks, out double[] valueMedians, out double[] weightMedians, out double[] ratioMedians, out _);
             // This is a median, and it needs at least MinimumSamples values inside the lookback,
             // or it is NaN.
             result.RecentMean = AverageRatioSince(samples, ranges, sinceTicks);
